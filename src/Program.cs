@@ -1,6 +1,7 @@
 /*
- * Sets the process-wide Windows Forms visual style, text rendering and DPI defaults, which must be
- * in place before the first window is created.
+ * Sets the process-wide Windows Forms visual style and text rendering defaults, which must be in
+ * place before the first window is created. On .NET Framework the DPI awareness comes from
+ * App.config.
  */
 using System.Windows.Forms;
 
@@ -10,6 +11,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

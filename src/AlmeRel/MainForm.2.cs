@@ -9,13 +9,9 @@
  * isolated practice flow only when none is running, or else stops any session and resets the
  * shared labels for the chosen mode.
  */
-using AlmeRel.Audio;
 using AlmeRel.CW;
-using AlmeRel.Diagnostics;
-using AlmeRel.Storage;
 using AlmeRel.UI;
 using Microsoft.Data.Sqlite;
-using AlmeRel.Coach;
 using AlmeRel.Training;
 
 #pragma warning disable CS8602

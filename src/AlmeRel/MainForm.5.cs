@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using NAudio.Wave;
-using AlmeRel.Audio;
 using AlmeRel.Data;
 using AlmeRel.Evaluation;
 using AlmeRel.Models;

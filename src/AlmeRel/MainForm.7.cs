@@ -15,7 +15,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AlmeRel.Audio;
 using AlmeRel.Data;
 using AlmeRel.HamRadio;
 using AlmeRel.Models;
@@ -291,7 +290,7 @@ public sealed partial class MainForm : Form
         // A blank or missing callsign falls back to "OM", so {STUDENT} is always replaced with
         // text. For example "{student} DE ..." becomes "OM DE ..." because the match ignores case.
         if (string.IsNullOrWhiteSpace(studentCallsign)) studentCallsign = "OM";
-        _workMeExchange = qso.QsoText.Replace("{STUDENT}", studentCallsign, StringComparison.OrdinalIgnoreCase);
+        _workMeExchange = System.Text.RegularExpressions.Regex.Replace(qso.QsoText, System.Text.RegularExpressions.Regex.Escape("{STUDENT}"), studentCallsign, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         _workMeQuestions = BuildWorkMeQuestionSet(qso);
         _workMeQuestionIndex = 0;
         _workMeCorrect = 0;

@@ -14,7 +14,6 @@ using NAudio.Wave;
 using AlmeRel.Data;
 using AlmeRel.HamRadio;
 using AlmeRel.Models;
-using AlmeRel.Services;
 using AlmeRel.Speech;
 using AlmeRel.Training;
 

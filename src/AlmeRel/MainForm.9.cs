@@ -11,7 +11,6 @@ using System;
 
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using AlmeRel.Cw;
 using System.Drawing;
 using System.Linq;
 using System.Text.Json;
@@ -20,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlmeRel.Data;
 using AlmeRel.Models;
-using AlmeRel.Scoring;
 using AlmeRel.Speech;
 using AlmeRel.Training;
 using Microsoft.Win32;

@@ -13,8 +13,6 @@
 using System.Drawing;
 using NAudio.Wave;
 using AlmeRel.HamRadio;
-using AlmeRel.Input;
-using AlmeRel.Security;
 using AlmeRel.Training;
 
 namespace AlmeRel;

@@ -5,6 +5,9 @@
  */
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace BriroRel;
 
@@ -33,7 +36,7 @@ public static class RegistrationValidator
             var signature = Convert.FromBase64String(registrationKey.Trim());
 
             using var rsa = RSA.Create();
-            rsa.ImportFromPem(publicKeyPem);
+            rsa.ImportParameters(DotNetUtilities.ToRSAParameters((RsaKeyParameters)new PemReader(new StringReader(publicKeyPem)).ReadObject()));
 
             return rsa.VerifyData(
                 data,

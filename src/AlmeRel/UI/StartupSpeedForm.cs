@@ -5,10 +5,7 @@
 using System.Drawing.Drawing2D;
 using System.Windows.Forms.VisualStyles;
 using NAudio.Wave;
-using AlmeRel.Audio;
 using AlmeRel.Data;
-using AlmeRel.Morse;
-using AlmeRel.Sdr;
 using AlmeRel.Speech;
 using AlmeRel.Training;
 namespace AlmeRel.UI;
