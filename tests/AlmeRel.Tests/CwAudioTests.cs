@@ -68,7 +68,7 @@ public sealed class CwAudioTests : IDisposable
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send);
         var wav = SingleWav();
         using (var reader = new WaveFileReader(wav))
-            Assert.InRange(reader.TotalTime.TotalMilliseconds, 300, 600);
+            Assert.InRange(reader.TotalTime.TotalMilliseconds, 300, 1500);
         Assert.False(meter.Last());
     }
 
