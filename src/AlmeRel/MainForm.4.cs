@@ -179,7 +179,7 @@ public sealed partial class MainForm : Form
 
             // A correct answer counts toward _completed and _correct, and also toward first-try or
             // retry passes depending on how many misses came before it on this target.
-            if (result.Assessment == Assessment.CorrectGreat)
+            if (result.Assessment == SpeechAssessmentLevel.Pass)
             {
                 _completed++;
                 _correct++;

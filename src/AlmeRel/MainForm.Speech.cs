@@ -470,7 +470,7 @@ public sealed partial class MainForm
             // The raw text is normalized with the target as a hint, and then only a Pass
             // assessment counts.
             string expectedCharacter = HamNormalizer.NormalizeForExpectedTarget(rawText, _voiceCheckTarget);
-            if (ResponseComparer.Evaluate(_voiceCheckTarget, expectedCharacter).Assessment != TrialAssessment.Pass)
+            if (ResponseComparer.Evaluate(_voiceCheckTarget, expectedCharacter).Assessment != SpeechAssessmentLevel.Pass)
             {
                 lblCoachMessage.Text = $"Character {_voiceCheckTarget} was not understood. Stay on this test and try again.";
                 await _coachVoice.SpeakAndWaitAsync($"I did not understand {_voiceCheckTarget}. Please say {_voiceCheckTarget} again.", token);
