@@ -1,6 +1,6 @@
 /*
  * Shows the answer prompt after an item has played, and holds plain data for parking the trainer
- * screen and resuming a novice session. PromptResponseAsync first closes the response box and the
+ * screen and resuming a novice session. PromptForStudentResponseAsync first closes the response box and the
  * speak button. It then writes the prompt text and may pause or speak a prompt through the coach
  * voice. Input is reopened only after that and a cancellation check, and only if the session is
  * still active and no decision is pending. The method reads and clears the shared
@@ -22,7 +22,7 @@ namespace AlmeRel
         /// <summary>
         /// Operator-facing prompt while waiting for the student's answer.
         /// </summary>
-        private async Task PromptResponseAsync(CancellationToken token)
+        private async Task PromptForStudentResponseAsync(CancellationToken token)
         {
             lblTarget.Text      = "YOUR RESPONSE";
             lblTarget.Font      = new Font(lblTarget.Font.FontFamily, 28f, lblTarget.Font.Style);

@@ -423,7 +423,7 @@ public sealed partial class MainForm : Form
             var heard = MessageBox.Show(this, "DO YOU WANT TO USE A MICROPHONE?", "MELDANIX CW Coach — Input Method", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             // The answer to the prompt fixes whether answers come by voice or from the keyboard
             // only.
-            SetStudentInputMode(heard == DialogResult.Yes ? StudentInputMode.Voice : StudentInputMode.KeyboardOnly);
+            SetStudentInputMode(heard == DialogResult.Yes ? StudentInputMode.Voice : StudentInputMode.Keyboard);
 
             // CW speed is the key timing decision. Offer it before any
             // resume prompt so the tutorial starts with correctly spaced
@@ -474,6 +474,25 @@ public sealed partial class MainForm : Form
             StopSession();
         else
             StartSession();
+    }
+
+    /// <summary>
+    /// Starts the session of the selected mode. HOME runs the coach's recommendation; CHARACTERS
+    /// first asks whether to learn from the beginning or to assess existing CW. The drills start
+    /// from their own tiles, so the other modes have no session here.
+    /// </summary>
+    private async void StartSession()
+    {
+        if (_trainerMode == TrainerMode.Home)
+        {
+            StartRecommendedTrainingFromHome();
+            return;
+        }
+        if (_trainerMode != TrainerMode.CharacterTrainingPreview)
+            return;
+        var assess = MessageBox.Show(this, "DO YOU WANT TO ASSESS YOUR EXISTING CW SKILLS?\r\n\r\nChoose No to learn from the beginning.", "CW Coach — Characters", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        _trainingEntryChoice = assess == DialogResult.Yes ? TrainingEntryChoice.AssessMyCw : TrainingEntryChoice.NewToCw;
+        await StartCharacterTrainingPreviewAsync();
     }
 
     private void StartRecommendedTrainingFromHome()

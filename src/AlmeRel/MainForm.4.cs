@@ -202,7 +202,7 @@ public sealed partial class MainForm : Form
                     : _coachEngine.RecordCorrect(
                         _currentOperator.Id,
                         _currentTarget,
-                        usedRetry: _voiceAttempt > 0);
+                        wasRetry: _voiceAttempt > 0);
                 lblCoachMessage.Text = coachFeedback.DisplayText;
                 lblBottomStatus.Text = "PASS — Coach is preparing the next target.";
                 btnSpeak.Text = "MIC OFF";

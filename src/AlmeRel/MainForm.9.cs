@@ -231,9 +231,9 @@ public sealed partial class MainForm : Form
                     _toneHz,
                     _cwVolume,
                     token,
-                    pauseMultiplier: 1.0,
+                    spacingMultiplier: 1.0,
                     speedMultiplier: 1.0,
-                    meterActivityChanged: SetCwMeterActivity);
+                    meterActivity: SetCwMeterActivity);
 
                 lblTarget.Text = "CONTINUE QSO COPY?";
                 lblResponse.Text = "";
@@ -319,9 +319,9 @@ public sealed partial class MainForm : Form
                 _toneHz,
                 _cwVolume,
                 token,
-                pauseMultiplier: 1.0,
+                spacingMultiplier: 1.0,
                 speedMultiplier: 1.0,
-                meterActivityChanged: SetCwMeterActivity);
+                meterActivity: SetCwMeterActivity);
 
             await AskCurrentQsoPracticeQuestionAsync(token);
             return;
@@ -759,9 +759,9 @@ public sealed partial class MainForm : Form
             _toneHz,
             _cwVolume,
             token,
-            pauseMultiplier: 1.0,
+            spacingMultiplier: 1.0,
             speedMultiplier: 1.0,
-            meterActivityChanged: SetCwMeterActivity);
+            meterActivity: SetCwMeterActivity);
 
         btnSpeak.Text = "MIC OFF";
         btnSpeak.BackColor = Color.FromArgb(150, 24, 20);

@@ -498,7 +498,7 @@ public sealed partial class MainForm
                 if (!_startingFromSavedResume)
                     await _coachVoice.SpeakAndWaitAsync($"Welcome{operatorName}. Let's begin your training. Listen.", token);
 
-                if (_studentInputMode == StudentInputMode.Spoken)
+                if (_studentInputMode == StudentInputMode.Voice)
                 {
                     await _coachVoice.SpeakAndWaitAsync("Respond only when the talk button turns green.", token);
                     await _coachVoice.SpeakAndWaitAsync("You can use these commands when needed.", token);

@@ -174,10 +174,9 @@ public sealed partial class MainForm : Form
     private string _workMeQsoCode = string.Empty;
     private string _workMeExchange = string.Empty;
     /// <summary>
-    /// Each question carries its prompt, the correct answer and a string of alternatives as one
-    /// tuple.
+    /// Each question carries its key, the spoken question and the expected answer as one tuple.
     /// </summary>
-    private List<(string Prompt, string Correct, string Alternatives)> _workMeQuestions = new();
+    private List<(string Key, string Spoken, string Answer)> _workMeQuestions = new();
     private int _workMeQuestionIndex;
     private int _workMeCorrect;
     private bool _workMeAwaitingContinue;
@@ -233,7 +232,7 @@ public sealed partial class MainForm : Form
     private readonly Label lblRetry = LiveLabel(806, 248, 55, 22, 10F, Color.WhiteSmoke);
     private readonly Label lblTotal = LiveLabel(806, 273, 55, 22, 10F, Color.WhiteSmoke);
     private readonly Label lblGaugeValue = LiveLabel(705, 379, 95, 42, 24F, Color.FromArgb(112, 226, 60));
-    private readonly AccuracyGaugeNeedle accuracyNeedle = new();
+    private readonly AccuracyGauge accuracyNeedle = new();
     private readonly AnalogSignalMeter signalMeter = new();
     private readonly Label lblScore = LiveLabel(660, 461, 150, 42, 22F, Color.WhiteSmoke);
     private readonly Label lblBottomStatus = LiveLabel(205, 638, 305, 24, 8.4F, Color.WhiteSmoke);

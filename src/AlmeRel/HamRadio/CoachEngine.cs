@@ -17,7 +17,7 @@ namespace AlmeRel.HamRadio;
 /// SpokenText is null whenever the feedback has nothing to speak, so callers must handle a missing
 /// spoken line.
 /// </summary>
-internal sealed record CoachFeedback(string DisplayText, string SpokenText);
+internal sealed record CoachFeedback(string DisplayText, string? SpokenText = null);
 
 /// <summary>
 /// Counts of the operator's terms in each learning state; terms still in the NEW state are not

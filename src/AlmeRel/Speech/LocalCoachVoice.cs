@@ -61,7 +61,7 @@ public sealed class LocalCoachVoice
         if(Enabled&&!string.IsNullOrWhiteSpace(text)) SpeakAsync(text.Trim());
     }
 
-    public async Task SpeakAndWaitAsync(string text,CancellationToken cancellationToken)
+    public async Task SpeakAndWaitAsync(string text,CancellationToken cancellationToken = default)
     {
         if(!Enabled||string.IsNullOrWhiteSpace(text)) return;
         cancellationToken.ThrowIfCancellationRequested();
