@@ -84,7 +84,7 @@ public sealed class CwAudioTests : IDisposable
     }
 
     [Fact]
-    public void KeyboardCwSendsTypedTextAtItsSettingsAndNothingWhenEmpty()
+    public void KeyboardCwSendsTypedTextAtItsSettingsAndNothingWhenEmpty() => UiThread.Run(() =>
     {
         using var form = new KeyboardCwForm(30, 600, 60);
         form.Show();
@@ -102,7 +102,7 @@ public sealed class CwAudioTests : IDisposable
         Assert.Equal("-.-. --.-", Pattern(sound, 40));
         Assert.InRange(sound.Hz, 590, 610);
         Assert.InRange(sound.Peak, 0.55, 0.65);
-    }
+    });
 
     private string SingleWav() => Assert.Single(Directory.GetFiles(_audioOut, "*.wav"));
 

@@ -13,7 +13,7 @@ namespace AlmeRel.Tests;
 public sealed class LicenseGateTests
 {
     [Fact]
-    public void Launch_WithoutRegistration_OnLinux_ShowsRegistrationAndExitEndsIt()
+    public void Launch_WithoutRegistration_OnLinux_ShowsRegistrationAndExitEndsIt() => UiThread.Run(() =>
     {
         var folder = TestData.UseFreshDataFolder();
         Assert.Equal(TrialStatus.UnsupportedPlatform, TrialManager.Check(LicenseGate.ProductId, 30).Status);
@@ -22,22 +22,22 @@ public sealed class LicenseGateTests
         Assert.False(LicenseGate.AllowStartup());
         Assert.True(dialogs.Done);
         Assert.False(File.Exists(Path.Combine(folder, "MELDANIX Software Works", "MELDANIX CW Coach", "registration.json")));
-    }
+    });
 
     [Theory]
     [InlineData("CONTINUE EVALUATION", "ContinueEvaluation", DialogResult.OK)]
     [InlineData("REGISTER NOW", "RegisterNow", DialogResult.OK)]
     [InlineData("EXIT", "Exit", DialogResult.Cancel)]
-    public void EvaluationDialog_RecordsTheChoice(string button, string choice, DialogResult result)
+    public void EvaluationDialog_RecordsTheChoice(string button, string choice, DialogResult result) => UiThread.Run(() =>
     {
         using var form = new EvaluationForm("Coach", new TrialResult { Status = TrialStatus.Active, DaysRemaining = 12 });
         using var dialogs = new Dialogs().On("Evaluation", f => Ui.Click(f, button));
         Assert.Equal(result, form.ShowDialog());
         Assert.Equal(choice, form.Choice.ToString());
-    }
+    });
 
     [Fact]
-    public void Register_RefusesEmptyEntriesAndABadKey_KeepsTheDialogAndSavesNothing()
+    public void Register_RefusesEmptyEntriesAndABadKey_KeepsTheDialogAndSavesNothing() => UiThread.Run(() =>
     {
         var folder = TestData.UseFreshDataFolder();
         using var form = new ProductRegistrationForm("Coach", trialExpired: false);
@@ -57,7 +57,7 @@ public sealed class LicenseGateTests
             "MELDANIX CW Coach Registration", "Coach — Registration", "Registration Not Accepted", "Coach — Registration" }, dialogs.Seen);
         Assert.Equal("K1ABC", boxes[0].Text);
         Assert.False(Directory.Exists(Path.Combine(folder, "MELDANIX Software Works")));
-    }
+    });
 
     [Fact]
     public void Validator_AcceptsOnlyAGoodSignatureOverTheNormalizedPayload()

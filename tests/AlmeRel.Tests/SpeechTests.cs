@@ -120,25 +120,17 @@ public sealed class SpeechTests
     }
 
     [Fact]
-    public void WindowsAudioForm_ListsTheMicrophoneAndTestMicPlaysTheSampleBack()
+    public void WindowsAudioForm_ListsTheMicrophoneAndTestMicPlaysTheSampleBack() => UiThread.Run(() =>
     {
         UseMicrophoneWav(toneMs: 1000, amplitude: 0.5);
         var output = Path.Combine(TestData.UseFreshDataFolder(), "out");
         Environment.SetEnvironmentVariable("CWC_AUDIO_OUT", output);
         using var form = new WindowsAudioForm();
         form.Show();
-        Assert.Contains(AllControls(form), c => c is Label && c.Text.Contains("Stand-in microphone"));
-        // Mono posts every form's continuations to the thread that made its first form, which may
-        // be another test's; without a context they run on the thread pool instead.
-        SynchronizationContext.SetSynchronizationContext(null);
+        Assert.Contains(Ui.All(form), c => c is Label && c.Text.Contains("Stand-in microphone"));
 
-        AllControls(form).OfType<Button>().Single(b => b.Text == "TEST MIC").PerformClick();
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!Directory.Exists(output) || Directory.GetFiles(output).Length == 0)
-        {
-            Assert.True(DateTime.UtcNow < deadline, "no playback was written");
-            Thread.Sleep(20);
-        }
+        Ui.All(form).OfType<Button>().Single(b => b.Text == "TEST MIC").PerformClick();
+        Assert.True(Ui.Pump(() => Directory.Exists(output) && Directory.GetFiles(output).Length > 0), "no playback was written");
 
         using var played = new WaveFileReader(Directory.GetFiles(output).Single());
         Assert.Equal(16000, played.WaveFormat.SampleRate);
@@ -146,18 +138,18 @@ public sealed class SpeechTests
         var first = new byte[3200];
         played.Read(first, 0, first.Length);
         Assert.Contains(first, b => b != 0);
-    }
+    });
 
     [Fact]
-    public void WindowsAudioForm_SoundSettingsSaysTheyCannotOpenOffWindows()
+    public void WindowsAudioForm_SoundSettingsSaysTheyCannotOpenOffWindows() => UiThread.Run(() =>
     {
         using var form = new WindowsAudioForm();
         form.Show();
 
-        AllControls(form).OfType<Button>().Single(b => b.Text == "WINDOWS SOUND SETTINGS").PerformClick();
+        Ui.All(form).OfType<Button>().Single(b => b.Text == "WINDOWS SOUND SETTINGS").PerformClick();
 
-        Assert.Contains(AllControls(form), c => c.Text.Contains("cannot open on this system"));
-    }
+        Assert.Contains(Ui.All(form), c => c.Text.Contains("cannot open on this system"));
+    });
 
     /// <summary>
     /// Writes a 16 kHz mono 16-bit WAV of a 440 Hz tone followed by a second of silence and names
@@ -178,9 +170,6 @@ public sealed class SpeechTests
 
         Environment.SetEnvironmentVariable("CWC_MIC_IN", path);
     }
-
-    private static IEnumerable<Control> AllControls(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
 
     private sealed class ReportList : List<string>, IProgress<string>
     {

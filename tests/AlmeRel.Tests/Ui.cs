@@ -55,6 +55,14 @@ internal static class Ui
     /// <summary>Closes a message box or dialog the way its Esc or close box would.</summary>
     internal static void Close(Form form) => form.Close();
 
+    /// <summary>Types text into a box and presses Enter, as the answer box expects.</summary>
+    internal static void Type(TextBox box, string text)
+    {
+        box.Text = text;
+        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
+    }
+
     internal static bool Pump(Func<bool> until, int timeoutMs = 20000)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -65,5 +73,35 @@ internal static class Ui
             Thread.Sleep(10);
         }
         return true;
+    }
+}
+
+/// <summary>
+/// Runs test bodies that make windows on one long-lived thread. Under Mono every form's async
+/// continuations go to the thread that made the first form, so all of them must share it.
+/// </summary>
+internal static class UiThread
+{
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    static UiThread()
+    {
+        var thread = new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    internal static void Run(Action body)
+    {
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
+            try { body(); }
+            catch (Exception ex) { error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
     }
 }
