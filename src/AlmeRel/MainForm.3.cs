@@ -447,6 +447,8 @@ public sealed partial class MainForm : Form
                         _database.SaveResumeState(_currentOperator.Id, _currentOperator.CurrentMode, _currentOperator.ResumeState, _wpm, _effectiveWpm);
                     }
                     lblBottomStatus.Text = $"SET SPEED {_wpm} — Starting CW speed selected.";
+                    // HOME is already on show, so its speeds and recommendation follow the choice.
+                    RefreshHomeDashboard();
                 }
             }
 
