@@ -128,7 +128,7 @@ public sealed class CwAudioTests : IDisposable
     /// as sounding; the pitch from the upward zero crossings in the tones; the peak as a fraction of
     /// full scale.
     /// </summary>
-    private static (List<double> Tones, List<double> Gaps, double Hz, double Peak) Measure(string wav)
+    internal static (List<double> Tones, List<double> Gaps, double Hz, double Peak) Measure(string wav)
     {
         float[] samples;
         int rate;

@@ -155,7 +155,7 @@ public sealed class SpeechTests
     /// Writes a 16 kHz mono 16-bit WAV of a 440 Hz tone followed by a second of silence and names
     /// it in CWC_MIC_IN for the stand-in microphone.
     /// </summary>
-    private static void UseMicrophoneWav(int toneMs, double amplitude)
+    internal static void UseMicrophoneWav(int toneMs, double amplitude)
     {
         var path = Path.Combine(Path.GetTempPath(), "almerel-tests", Guid.NewGuid().ToString("N") + ".wav");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
