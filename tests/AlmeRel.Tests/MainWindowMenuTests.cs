@@ -73,13 +73,14 @@ public sealed class MainWindowMenuTests
         })
             .On("New Student", f => { Ui.Find<TextBox>(f).Text = "BOB"; Ui.Click(f, "OK"); })
             .On("New Student", f => { Ui.Find<TextBox>(f).Text = "anna"; Ui.Click(f, "OK"); })
-            .On("CW Coach", Ui.Close)
+            // The refusal's message box, on top of the settings dialog.
+            .On("", Ui.Close)
             .On("Change Student", f => { Ui.Find<ListBox>(f).SelectedItem = "ANNA"; Ui.Click(f, "USE STUDENT"); })
             .On("Windows Audio", f => Ui.Click(f, "CLOSE"));
         ClickZone(window, SettingsArea);
 
-        Assert.Equal(new[] { "CW Coach — New Student", "CW Coach — New Student" }, dialogs.Seen.Skip(1).Take(2));
-        Assert.EndsWith("CW Coach", dialogs.Seen[3]);
+        Assert.All(dialogs.Seen.Skip(1).Take(2), title => Assert.EndsWith("New Student", title));
+        Assert.DoesNotContain("—", dialogs.Seen[3]);
         Assert.Equal("Windows Audio", dialogs.Seen[5]);
         var sound = CwAudioTests.Measure(Assert.Single(window.PlayedFiles()));
         // T E S T at 40 WPM: 30 ms units, dash dot dot-dot-dot dash, at 800 Hz and 40% volume.
@@ -143,6 +144,8 @@ public sealed class MainWindowMenuTests
         var student = database.GetCurrentOperatorProfile()!;
         database.SaveResumeState(student.Id, "CHARACTERS", "", 40, 40);
         MenuItem(window, "EXIT").PerformClick();
+        // The program ends with its window; this process goes on, so the lesson is cancelled here.
+        window.Get<CancellationTokenSource>("_lessonCancellation").Cancel();
 
         Assert.True(window.Form.IsDisposed);
         Assert.Contains("\"Phase\":\"TEACH\"", database.GetOperatorProfile(student.Id)!.ResumeState);
@@ -159,6 +162,7 @@ public sealed class MainWindowMenuTests
         Assert.True(window.WaitFor(() => window.Get<TextBox>("txtKeyboardInput").Visible));
 
         MenuItem(window, "MICROPHONE").PerformClick();
+        StopSession(window);
 
         Assert.Equal("Keyboard", window.Get<object>("_studentInputMode").ToString());
     });
@@ -182,9 +186,11 @@ public sealed class MainWindowMenuTests
 
             var talk = "TALK — CWC is listening for your answer or command. | TALK True";
             Assert.True(window.WaitFor(() => log.Count(l => l == talk) >= 2), string.Join("\n", log));
+            var response = window.Text("lblResponse");
+            StopSession(window);
             var turn = log.SkipWhile(l => l != talk).ToList();
             Assert.StartsWith("PROCESSING", turn[1]);
-            Assert.Equal("VOICE ERROR", window.Text("lblResponse"));
+            Assert.Equal("VOICE ERROR", response);
             Assert.StartsWith("RECOGNITION FAILED", turn[2]);
             Assert.StartsWith("WAIT", turn[3]);
             Assert.Equal(talk, turn[4]);
@@ -202,8 +208,12 @@ public sealed class MainWindowMenuTests
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
     }
 
+    /// <summary>STOP SESSION, so no lesson goes on playing or listening after the test.</summary>
+    private static void StopSession(MainWindow window) => window.Get<Button>("btnStartSession").PerformClick();
+
+    /// <summary>An item of the application menu; EXIT's caption goes on with the program's name.</summary>
     private static ToolStripMenuItem MenuItem(MainWindow window, string text) =>
-        window.Get<ContextMenuStrip>("_appMenu").Items.OfType<ToolStripMenuItem>().First(i => i.Text == text || text == "EXIT" && i.Text.StartsWith(text));
+        window.Get<ContextMenuStrip>("_appMenu").Items.OfType<ToolStripMenuItem>().First(i => i.Text == text || i.Text.StartsWith(text + " "));
 
     /// <summary>Presses Esc in a dialog: the form's own dialog-key handling, which runs its CancelButton.</summary>
     private static void Esc(Form form) =>
