@@ -283,11 +283,12 @@ public sealed partial class MainForm : Form
             return true;
 
         // As a last try, both strings go through CleanVoiceCommand and are compared without regard
-        // to case, using the same two-way containment.
+        // to case, using the same two-way containment. CleanVoiceCommand keeps letters only, so an
+        // all-digit answer such as an RST leaves nothing here and is not matched this way.
         var cleanHeard = System.Text.RegularExpressions.Regex.Replace(CleanVoiceCommand(heard), "[^a-z0-9]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         var cleanExpected = System.Text.RegularExpressions.Regex.Replace(CleanVoiceCommand(expected), "[^a-z0-9]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-        return cleanHeard.Contains(cleanExpected, StringComparison.OrdinalIgnoreCase)
+        return (cleanExpected.Length > 0 && cleanHeard.Contains(cleanExpected, StringComparison.OrdinalIgnoreCase))
             || (cleanHeard.Length > 0 && cleanExpected.Contains(cleanHeard, StringComparison.OrdinalIgnoreCase));
     }
 
