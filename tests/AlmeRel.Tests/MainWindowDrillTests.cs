@@ -24,34 +24,39 @@ public sealed class MainWindowDrillTests
         return MainWindow.Start(wpm: 60);
     }
 
-    /// <summary>Clicks a mode tile: the tiles are painted, so the click lands on the plain Panel zone over them (its OnClick raised by reflection).</summary>
+    /// <summary>
+    /// Clicks a mode tile. The tiles are painted on the form, so a click lands on the plain Panel
+    /// zone over each one: its OnClick is raised by reflection, as a mouse click would.
+    /// </summary>
     private static void ClickTile(MainWindow window, int x)
     {
         var zone = window.Form.Controls.OfType<Panel>().First(p => p.Bounds.X == x && p.Bounds.Y == 556);
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
     }
 
-    /// <summary>Waits for the answer box to open, then types the answer and presses Enter.</summary>
     private static string Answer(MainWindow window, string text) => Answer(window, () => text);
 
-    /// <summary>Returns the coach's message once the drill has taken the answer (its next question).</summary>
+    /// <summary>
+    /// Waits for the answer box to open, types the answer (read only then, as the student reads the
+    /// screen) and presses Enter. Returns the coach's message once the drill has taken it: its next
+    /// question, or its last word when it ends.
+    /// </summary>
     private static string Answer(MainWindow window, Func<string> answer)
     {
         Assert.True(window.WaitFor(() => window.Get<TextBox>("txtKeyboardInput").Visible), "the answer box did not open: " + window.Text("lblCoachMessage"));
         var wait = window.Get<object>("_keyboardInputTcs");
-        var text = answer();
-        window.Type(text);
-        // The drill has taken the answer when it opens its next question or has ended.
-        window.WaitFor(() => Field(window, "_keyboardInputTcs") is { } next && next != wait || !Active(window));
+        window.Type(answer());
+        window.WaitFor(() => window.Get<object?>("_keyboardInputTcs") is { } next && next != wait || !Active(window));
         return window.Text("lblCoachMessage");
     }
 
     private static bool Active(MainWindow w) =>
         new[] { "_voiceCheckActive", "_callsignPracticeActive", "_qsoPracticeActive", "_workMeActive" }.Any(w.Get<bool>);
 
-    private static object? Field(MainWindow w, string name) => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w.Form);
-
-    /// <summary>Cuts the seeded WORK ME QSOs to their opening, so each is sent in a few seconds; the questions come from the other columns.</summary>
+    /// <summary>
+    /// Cuts the seeded WORK ME QSOs to their opening, so each is sent in a few seconds; the
+    /// questions and their answers come from the other columns.
+    /// </summary>
     private static void ShortenWorkMeQsos()
     {
         using var connection = new SqliteConnection($"Data Source={new DatabaseManager().DatabasePath}");
@@ -62,21 +67,32 @@ public sealed class MainWindowDrillTests
     }
 
     [Fact]
-    public void VoiceCheck_TypedAnswers_RunEveryStep_ThenReturnToTheParkedActivity() => UiThread.Run(() =>
+    public void VoiceCheck_ParksTheLesson_TypedAnswersRunEveryStep_ThenTheLessonGoesOn() => UiThread.Run(() =>
     {
         using var window = StartFast();
-        var mode = window.Text("lblMode");
+        ClickTile(window, 392);
+        using (new Dialogs().On("Characters", f => Ui.Click(f, "No")))
+            window.Get<Button>("btnStartSession").PerformClick();
+        Assert.True(window.WaitFor(() => window.PlayedFiles().Length > 0), "the lesson played no CW");
+        var lesson = window.Get<List<Training.LessonMaterial>>("_activeLessonItems").Select(i => i.Text).ToArray();
+
         ClickTile(window, 262);
         Answer(window, () => window.Text("lblTarget"));
         Answer(window, () => window.Text("lblTarget"));
         Answer(window, () => window.Text("lblTarget"));
         Answer(window, () => window.Text("lblTarget"));
-        Assert.True(window.WaitFor(() => window.Text("lblTarget") == "SET SPEED 5-60"), window.Text("lblTarget") + "|" + window.Text("lblCoachMessage"));
+        Assert.Equal("SET SPEED 5-60", window.Text("lblTarget"));
+        var played = window.PlayedFiles().Length;
         Answer(window, "SET SPEED 50");
-        Answer(window, "YES");
-        Assert.True(window.WaitFor(() => !window.Get<bool>("_voiceCheckActive") && window.Text("lblMode") == mode));
-        Assert.Single(window.PlayedFiles());
+        Assert.Equal(played + 1, window.PlayedFiles().Length);
         Assert.Equal("50", window.Text("lblTopWpm"));
+        Answer(window, "YES");
+
+        // The parked lesson is rebuilt and teaches its group again.
+        Assert.True(window.WaitFor(() => window.PlayedFiles().Length > played + 1), "the lesson did not go on");
+        Assert.Equal(("TRAINING", true), (window.Text("lblMode"), window.Get<bool>("_sessionActive")));
+        Assert.Equal(lesson, window.Get<List<Training.LessonMaterial>>("_activeLessonItems").Select(i => i.Text));
+        window.Get<Button>("btnStartSession").PerformClick();
     });
 
     [Fact]
@@ -146,4 +162,24 @@ public sealed class MainWindowDrillTests
         Assert.Equal(("WORK ME", 5, 1, 4), (row.Mode, row.TotalPrompts, row.CorrectPrompts, row.CopyErrors));
         Assert.Contains("QSOs 1", row.Notes);
     });
+
+    [Fact]
+    public void WorkMe_StudentWithoutCallsign_IsSentOm() => UiThread.Run(() =>
+    {
+        using var window = StartFast();
+        ShortenWorkMeQsos();
+        ClickTile(window, 913);
+        Answer(window, "YES");
+        Assert.StartsWith("OM DE ", window.Get<string>("_workMeExchange"));
+        Answer(window, "QUIT WORK ME");
+        Assert.False(window.Get<bool>("_workMeActive"));
+    });
+
+    [Theory]
+    [InlineData("RST", "579", "579", true)]
+    [InlineData("RST", "NAME BOB", "579", false)]
+    [InlineData("NAME", "NAME IS BOB", "BOB", true)]
+    [InlineData("CALL", "K1CW", "K1CWA", false)]
+    public void WorkMe_AnswerScoring(string key, string heard, string expected, bool correct) =>
+        Assert.Equal(correct, typeof(MainForm).GetMethod("WorkMeAnswerMatches", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { key, heard, expected }));
 }
