@@ -68,9 +68,18 @@ internal sealed class MainWindow : IDisposable
     internal string[] PlayedFiles() =>
         Directory.Exists(AudioFolder) ? Directory.GetFiles(AudioFolder, "*.wav").OrderBy(f => f).ToArray() : Array.Empty<string>();
 
+    /// <summary>
+    /// Closing ends the process in the program, but not here: every running lesson and drill is
+    /// cancelled first, so none plays on into a later test.
+    /// </summary>
     public void Dispose()
     {
         FirstShow?.Dispose();
+        foreach (var field in typeof(MainForm).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(CancellationTokenSource)))
+        {
+            try { (field.GetValue(Form) as CancellationTokenSource)?.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
         Form.Close();
         Form.Dispose();
         Environment.SetEnvironmentVariable("CWC_AUDIO_OUT", null);
