@@ -61,6 +61,16 @@ internal sealed class MainWindow : IDisposable
 
     internal string Text(string control) => Get<Control>(control).Text;
 
+    /// <summary>
+    /// Clicks the click zone (a mode tile or a header area) under a point of the face. The zones
+    /// are transparent panels, so their Click is raised as a mouse click raises it.
+    /// </summary>
+    internal void ClickZone(Point point)
+    {
+        var zone = Form.Controls.OfType<Panel>().First(p => p.Cursor == Cursors.Hand && p.Bounds.Contains(point));
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
+    }
+
     internal void Type(string text) => Ui.Type(Get<TextBox>("txtKeyboardInput"), text);
 
     internal bool WaitFor(Func<bool> condition, int timeoutMs = 30000) => Ui.Pump(condition, timeoutMs);

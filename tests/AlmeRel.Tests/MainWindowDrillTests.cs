@@ -28,11 +28,7 @@ public sealed class MainWindowDrillTests
     /// Clicks a mode tile. The tiles are painted on the form, so a click lands on the plain Panel
     /// zone over each one: its OnClick is raised by reflection, as a mouse click would.
     /// </summary>
-    private static void ClickTile(MainWindow window, int x)
-    {
-        var zone = window.Form.Controls.OfType<Panel>().First(p => p.Bounds.X == x && p.Bounds.Y == 556);
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
-    }
+    private static void ClickTile(MainWindow window, int x) => window.ClickZone(new Point(x + 1, 557));
 
     private static string Answer(MainWindow window, string text) => Answer(window, () => text);
 

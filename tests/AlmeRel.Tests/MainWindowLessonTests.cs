@@ -273,12 +273,7 @@ public sealed class MainWindowLessonTests
     }
 
     /// <summary>Raises Click on the transparent click zone at x (and y, for zones off the tile row).</summary>
-    private static void Zone(MainWindow window, int x, int y = 556)
-    {
-        var zone = window.Form.Controls.OfType<Panel>().First(p => p.Bounds.X == x && p.Bounds.Y == y);
-        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(zone, new object[] { EventArgs.Empty });
-    }
+    private static void Zone(MainWindow window, int x, int y = 556) => window.ClickZone(new Point(x + 1, y + 1));
 
     private static string Readouts(MainWindow window) => string.Join(" ", new[] { "lblFirstTry", "lblRetry", "lblTotal", "lblScore", "lblAccuracy", "lblGaugeValue" }.Select(window.Text));
 }

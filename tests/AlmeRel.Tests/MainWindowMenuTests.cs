@@ -20,7 +20,7 @@ public sealed class MainWindowMenuTests
     {
         MainWindow.Prepare();
         using var window = MainWindow.Start();
-        ClickZone(window, WordsTile);
+        window.ClickZone(WordsTile);
         Assert.Equal("WORDS", window.Text("lblMode"));
         Assert.Equal("WORD COPY", window.Text("lblTarget"));
 
@@ -42,7 +42,7 @@ public sealed class MainWindowMenuTests
             rows.Add(grids[1].Rows.Count);
             Ui.Click(f, "CLOSE");
         });
-        ClickZone(window, StatsTile);
+        window.ClickZone(StatsTile);
 
         Assert.Equal("LEARNING", kState);
         Assert.Equal(new[] { 1, 2, 2 }, rows);
@@ -77,7 +77,7 @@ public sealed class MainWindowMenuTests
             .On("", Ui.Close)
             .On("Change Student", f => { Ui.Find<ListBox>(f).SelectedItem = "ANNA"; Ui.Click(f, "USE STUDENT"); })
             .On("Windows Audio", f => Ui.Click(f, "CLOSE"));
-        ClickZone(window, SettingsArea);
+        window.ClickZone(SettingsArea);
 
         Assert.All(dialogs.Seen.Skip(1).Take(2), title => Assert.EndsWith("New Student", title));
         Assert.DoesNotContain("—", dialogs.Seen[3]);
@@ -108,7 +108,7 @@ public sealed class MainWindowMenuTests
             Ui.Click(f, "CANCEL");
         })
             .On("New Student", f => { Ui.Find<TextBox>(f).Text = "BOB"; Ui.Click(f, "OK"); });
-        ClickZone(window, SettingsArea);
+        window.ClickZone(SettingsArea);
 
         Assert.Equal("STUDENT: BOB", window.Text("lblOperator"));
         Assert.Equal("20", window.Text("lblTopWpm"));
@@ -131,12 +131,12 @@ public sealed class MainWindowMenuTests
             .On("About", Esc)
             .On("Characters", f => Ui.Click(f, "No"));
         MenuItem(window, "KEYBOARD CW").PerformClick();
-        ClickZone(window, HelpArea);
-        ClickZone(window, AboutArea);
+        window.ClickZone(HelpArea);
+        window.ClickZone(AboutArea);
         Assert.Contains("40 WPM", keyboardCw);
         Assert.Equal(3, dialogs.Seen.Count);
 
-        ClickZone(window, CharactersTile);
+        window.ClickZone(CharactersTile);
         window.Get<Button>("btnStartSession").PerformClick();
         Assert.True(window.WaitFor(() => window.Get<bool>("_sessionActive")));
         // The lesson saved its state as it began; that is wiped so only EXIT can write it again.
@@ -157,7 +157,7 @@ public sealed class MainWindowMenuTests
         MainWindow.Prepare();
         using var window = MainWindow.Start(wpm: 40);
         using var dialogs = new Dialogs().On("Characters", f => Ui.Click(f, "Yes"));
-        ClickZone(window, CharactersTile);
+        window.ClickZone(CharactersTile);
         window.Get<Button>("btnStartSession").PerformClick();
         Assert.True(window.WaitFor(() => window.Get<TextBox>("txtKeyboardInput").Visible));
 
@@ -181,7 +181,7 @@ public sealed class MainWindowMenuTests
             var log = new List<string>();
             status.TextChanged += (_, _) => log.Add($"{status.Text} | {speak.Text} {speak.BackColor == Color.FromArgb(18, 104, 24)}");
             using var dialogs = new Dialogs().On("Characters", f => Ui.Click(f, "Yes"));
-            ClickZone(window, CharactersTile);
+            window.ClickZone(CharactersTile);
             window.Get<Button>("btnStartSession").PerformClick();
 
             var talk = "TALK — CWC is listening for your answer or command. | TALK True";
@@ -202,12 +202,6 @@ public sealed class MainWindowMenuTests
     });
 
     /// <summary>Clicks the transparent zone over a painted tile or header area (OnClick, as a mouse click raises it).</summary>
-    private static void ClickZone(MainWindow window, Point point)
-    {
-        var zone = window.Form.Controls.OfType<Panel>().First(p => p.Cursor == Cursors.Hand && p.Bounds.Contains(point));
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
-    }
-
     /// <summary>STOP SESSION, so no lesson goes on playing or listening after the test.</summary>
     private static void StopSession(MainWindow window) => window.Get<Button>("btnStartSession").PerformClick();
 
