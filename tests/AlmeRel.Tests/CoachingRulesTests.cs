@@ -101,8 +101,8 @@ public sealed class CoachingRulesTests
         Assert.Equal(new CoachFeedback($"73 — {entry.Meaning}", $"Good copy. {entry.CoachExplanation}"), coach.RecordCorrect(student, "73", false));
         Assert.Equal($"Correct. 73 means {entry.Meaning.ToLowerInvariant()}.", coach.RecordCorrect(student, "73", false).SpokenText);
         Assert.Equal(new CoachFeedback("73 — PROFICIENT", "Good work. You're becoming proficient with seventy three."), coach.RecordCorrect(student, "73", false));
-        Assert.Equal(new CoachFeedback("Nice recovery, OM!", null!), coach.RecordCorrect(student, "73", true));
-        Assert.Equal(new CoachFeedback("Great copy, OM!", null!), coach.RecordCorrect(student, "NOT A TERM", false));
+        Assert.Equal(new CoachFeedback("Nice recovery, OM!", null), coach.RecordCorrect(student, "73", true));
+        Assert.Equal(new CoachFeedback("Great copy, OM!", null), coach.RecordCorrect(student, "NOT A TERM", false));
     }
 
     [Fact]

@@ -144,8 +144,6 @@ public sealed class MainWindowMenuTests
         var student = database.GetCurrentOperatorProfile()!;
         database.SaveResumeState(student.Id, "CHARACTERS", "", 40, 40);
         MenuItem(window, "EXIT").PerformClick();
-        // The program ends with its window; this process goes on, so the lesson is cancelled here.
-        window.Get<CancellationTokenSource>("_lessonCancellation").Cancel();
 
         Assert.True(window.Form.IsDisposed);
         Assert.Contains("\"Phase\":\"TEACH\"", database.GetOperatorProfile(student.Id)!.ResumeState);
@@ -162,7 +160,6 @@ public sealed class MainWindowMenuTests
         Assert.True(window.WaitFor(() => window.Get<TextBox>("txtKeyboardInput").Visible));
 
         MenuItem(window, "MICROPHONE").PerformClick();
-        StopSession(window);
 
         Assert.Equal("Keyboard", window.Get<object>("_studentInputMode").ToString());
     });
@@ -187,7 +184,6 @@ public sealed class MainWindowMenuTests
             var talk = "TALK — CWC is listening for your answer or command. | TALK True";
             Assert.True(window.WaitFor(() => log.Count(l => l == talk) >= 2), string.Join("\n", log));
             var response = window.Text("lblResponse");
-            StopSession(window);
             var turn = log.SkipWhile(l => l != talk).ToList();
             Assert.StartsWith("PROCESSING", turn[1]);
             Assert.Equal("VOICE ERROR", response);
@@ -200,10 +196,6 @@ public sealed class MainWindowMenuTests
             Environment.SetEnvironmentVariable("CWC_MIC_IN", null);
         }
     });
-
-    /// <summary>Clicks the transparent zone over a painted tile or header area (OnClick, as a mouse click raises it).</summary>
-    /// <summary>STOP SESSION, so no lesson goes on playing or listening after the test.</summary>
-    private static void StopSession(MainWindow window) => window.Get<Button>("btnStartSession").PerformClick();
 
     /// <summary>An item of the application menu; EXIT's caption goes on with the program's name.</summary>
     private static ToolStripMenuItem MenuItem(MainWindow window, string text) =>
