@@ -103,5 +103,8 @@ public sealed class DataTests
         var states = Enumerable.Range(0, 5).Select(_ => database.RecordHamSpeakResult(student, " qth", true).LearningState).ToList();
         Assert.Equal(new[] { "INTRODUCED", "LEARNING", "PROFICIENT", "PROFICIENT", "MASTERED" }, states);
         Assert.Equal("LEARNING", database.RecordHamSpeakResult(student, "QTH", false).LearningState);
+        // The next start reloads the dictionary and keeps the student's progress on its terms.
+        database.InitializeDatabase();
+        Assert.Equal(6, database.GetHamSpeakProgress(student, "QTH").Attempts);
     }
 }

@@ -209,8 +209,8 @@ CREATE INDEX IF NOT EXISTS IX_CharacterProgress_Operator
         // The schema must exist before any seeding step, since each one inserts into these tables.
         command.ExecuteNonQuery();
 
-        // The dictionary step deletes rows as well as upserting them, so it changes data on every
-        // start. The two seed steps that follow only ever add rows that are missing.
+        // The dictionary step deletes terms that are no longer listed as well as upserting them.
+        // The two seed steps that follow only ever add rows that are missing.
         ResetAndSeedCwTrainingDictionary(connection);
 
         // Practice callsigns bank.
@@ -234,16 +234,19 @@ CREATE INDEX IF NOT EXISTS IX_CharacterProgress_Operator
         using (SqliteCommand cleanup = connection.CreateCommand())
         {
             cleanup.Transaction = transaction;
-            // GLOB is case-sensitive, so only a single uppercase letter or digit survives. "A" and
-            // "7" are kept, while "a", "QTH" and the empty string are removed. Each start
-            // therefore clears student progress for every term longer than one character, even
-            // when that term is loaded again below.
+            // GLOB is case-sensitive, so a single uppercase letter or digit survives, and so does
+            // every term that is loaded again below. "A", "7" and "QTH" are kept with their
+            // students' progress, while "a", the empty string and terms no longer in the
+            // dictionary are removed.
+            string reloaded = string.Join(", ", AlmeRel.HamRadio.HamSpeakDictionary.Entries.Select((entry, index) => "@Keep" + index));
             cleanup.CommandText =
-            @"DELETE FROM StudentHamSpeakProgress
-WHERE NOT (length(Term) = 1 AND Term GLOB '[A-Z0-9]');
+            $@"DELETE FROM StudentHamSpeakProgress
+WHERE NOT (length(Term) = 1 AND Term GLOB '[A-Z0-9]') AND Term NOT IN ({reloaded});
 
 DELETE FROM HamSpeakDictionary
-WHERE NOT (length(Term) = 1 AND Term GLOB '[A-Z0-9]');";
+WHERE NOT (length(Term) = 1 AND Term GLOB '[A-Z0-9]') AND Term NOT IN ({reloaded});";
+            for (int index = 0; index < AlmeRel.HamRadio.HamSpeakDictionary.Entries.Count; index++)
+                cleanup.Parameters.AddWithValue("@Keep" + index, AlmeRel.HamRadio.HamSpeakDictionary.Entries[index].Term);
             cleanup.ExecuteNonQuery();
         }
 
