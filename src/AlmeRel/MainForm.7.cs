@@ -210,7 +210,8 @@ public sealed partial class MainForm : Form
         _novicePauseContext = NovicePauseContext.None;
         ShowDecisionZones(false);
         // Speech, the lesson and decision prompts are cancelled first, then this pause runs before
-        // WORK ME takes the screen.
+        // WORK ME takes the screen. The flag is raised before it, so a second start is refused.
+        _workMeActive = true;
         await Task.Delay(900);
         if (_studentInputMode == StudentInputMode.Keyboard)
         {
@@ -222,7 +223,6 @@ public sealed partial class MainForm : Form
             btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
         }
 
-        _workMeActive = true;
         _workMeStartedUtc = DateTime.UtcNow;
         _workMeQsosCompleted = 0;
         _workMeQuestionsAnswered = 0;

@@ -509,7 +509,9 @@ public sealed partial class MainForm : Form
         _novicePauseContext = NovicePauseContext.None;
         ShowDecisionZones(false);
 
-        // A 900 ms pause separates the cancelled lesson from the drill's first announcement.
+        // A 900 ms pause separates the cancelled lesson from the drill's first announcement. The
+        // flag is raised before it, so a second start is refused.
+        _qsoPracticeActive = true;
         await Task.Delay(900);
 
         if (_studentInputMode == StudentInputMode.Keyboard)
@@ -522,7 +524,6 @@ public sealed partial class MainForm : Form
             btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
         }
 
-        _qsoPracticeActive = true;
         _qsoPracticeStartedUtc = DateTime.UtcNow;
         _qsoPracticeQsosCompleted = 0;
         // Any older source is cancelled and disposed before being replaced, so a leftover run

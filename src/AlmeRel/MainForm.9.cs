@@ -644,6 +644,8 @@ public sealed partial class MainForm : Form
         _novicePauseContext = NovicePauseContext.None;
         ShowDecisionZones(false);
 
+        // The flag is raised before the pause, so a second start during it is refused.
+        _callsignPracticeActive = true;
         await Task.Delay(900);
 
         if (_studentInputMode == StudentInputMode.Keyboard)
@@ -655,9 +657,7 @@ public sealed partial class MainForm : Form
             btnSpeak.Enabled = false;
             btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
         }
-        // The active flag is set before the new token is created, and any earlier drill token is
-        // cancelled and disposed first.
-        _callsignPracticeActive = true;
+        // Any earlier drill token is cancelled and disposed before the new one is created.
         _callsignPracticeCancellation?.Cancel();
         _callsignPracticeCancellation?.Dispose();
         _callsignPracticeCancellation = new CancellationTokenSource();

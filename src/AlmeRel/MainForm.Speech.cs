@@ -72,10 +72,10 @@ public sealed partial class MainForm
         _novicePauseContext = NovicePauseContext.None;
         ShowDecisionZones(false);
         // Short pause after cancelling speech and the lesson before the check takes over the voice
-        // and the screen.
+        // and the screen. The flag is raised before it, so a second start is refused.
+        _voiceCheckActive = true;
         await Task.Delay(300);
 
-        _voiceCheckActive = true;
         // Any earlier token source is cancelled and disposed before a new one is made; every later
         // step of this check runs on the new token.
         _voiceCheckCancellation?.Cancel();

@@ -171,6 +171,19 @@ public sealed class MainWindowDrillTests
         Assert.False(window.Get<bool>("_workMeActive"));
     });
 
+    [Fact]
+    public void WorkMe_StartedTwiceInItsPause_ReturnsToTheScreenBeforeIt() => UiThread.Run(() =>
+    {
+        using var window = StartFast();
+        var (mode, frame) = (window.Text("lblMode"), window.Get<object>("_trainerMode"));
+        ClickTile(window, 913);
+        ClickTile(window, 913);
+        Assert.True(window.WaitFor(() => window.Text("lblCoachMessage") == "READY TO COPY QSO?"));
+        Answer(window, "NO");
+        Assert.True(window.WaitFor(() => !window.Get<bool>("_workMeActive") && window.Text("lblMode") == mode));
+        Assert.Equal(frame, window.Get<object>("_trainerMode"));
+    });
+
     [Theory]
     [InlineData("RST", "579", "579", true)]
     [InlineData("RST", "NAME BOB", "579", false)]
