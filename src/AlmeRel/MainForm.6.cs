@@ -465,9 +465,10 @@ public sealed partial class MainForm : Form
 
             // No valid YES/NO was heard.  Do not dead-end the home screen.
             SetLoginMicState(false);
-            // ListenForLoginYesNoAsync returns null only once its token is cancelled. This branch
-            // therefore also handles a cancellation that did not throw, and leaves the saved
-            // progress untouched.
+            // ListenForLoginYesNoAsync returns null only once its token is cancelled, so a
+            // cancelled prompt leaves through the catch below and does not take the screen back
+            // from the mode that cancelled it. The saved progress stays untouched.
+            token.ThrowIfCancellationRequested();
             SelectTrainerMode(TrainerMode.Home);
             btnStartSession.Enabled = true;
             lblTarget.Text = "READY";

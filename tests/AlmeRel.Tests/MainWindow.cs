@@ -65,9 +65,11 @@ internal sealed class MainWindow : IDisposable
     /// Clicks the click zone (a mode tile or a header area) under a point of the face. The zones
     /// are transparent panels, so their Click is raised as a mouse click raises it.
     /// </summary>
-    internal void ClickZone(Point point)
+    internal void ClickZone(Point point) => ClickZone(Form, point);
+
+    internal static void ClickZone(Form form, Point point)
     {
-        var zone = Form.Controls.OfType<Panel>().First(p => p.Cursor == Cursors.Hand && p.Bounds.Contains(point));
+        var zone = form.Controls.OfType<Panel>().First(p => p.Cursor == Cursors.Hand && p.Bounds.Contains(point));
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(zone, new object[] { EventArgs.Empty });
     }
 

@@ -199,6 +199,16 @@ public sealed class MainWindowLessonTests
         Assert.Contains("Weak characters: " + weak + ".", Assert.Single(db.GetTrainingHistory(student.Id)).Notes);
     });
 
+    [Fact]
+    public void SavedLesson_ADrillChosenAtTheQuestion_KeepsItsScreen() => UiThread.Run(() =>
+    {
+        SavedLesson("REPEAT", 1, 1, "E", "K");
+        using var window = StartOnSavedLesson(form => MainWindow.ClickZone(form, new Point(653, 557)));
+        // The cancelled question leaves the screen to CALLSIGNS, which takes it after its pause.
+        Assert.Equal("CURRENT SESSION", window.Text("lblTarget"));
+        Assert.True(window.WaitFor(() => window.Text("lblMode") == "CALLSIGNS" && window.Get<bool>("_callsignPracticeActive")));
+    });
+
     [Theory]
     [InlineData("YES", 5)]
     [InlineData("NO", 39)]
@@ -242,7 +252,11 @@ public sealed class MainWindowLessonTests
     /// the answer box opens. The first show waits on the lesson that follows until it asks for
     /// input, so with stop the lesson is stopped as soon as it runs.
     /// </summary>
-    private static MainWindow StartOnSavedLesson(string answer, bool stop = false)
+    private static MainWindow StartOnSavedLesson(string answer, bool stop = false) =>
+        StartOnSavedLesson(form => Ui.Type(Ui.Find<TextBox>(form), answer), stop);
+
+    /// <summary>Starts the window over a saved lesson and acts on the form once the question is asked.</summary>
+    private static MainWindow StartOnSavedLesson(Action<Form> atQuestion, bool stop = false)
     {
         var typed = false;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -253,7 +267,7 @@ public sealed class MainWindowLessonTests
             if (!typed && box.Visible)
             {
                 typed = true;
-                Ui.Type(box, answer);
+                atQuestion(form);
             }
             else if (typed && stop && Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Text == "STOP SESSION") is { } button)
             {
