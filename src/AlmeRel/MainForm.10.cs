@@ -637,8 +637,13 @@ public sealed partial class MainForm : Form
             return;
         }
 
+        // A lesson part started by this answer ends quietly when STOP, a drill or REPEAT LESSON
+        // cancels it.
         if (_trainerMode == TrainerMode.CharacterTrainingPreview && _trainingResponseOpen)
-            await HandleNoviceKeyboardInputAsync(submitted);
+        {
+            try { await HandleNoviceKeyboardInputAsync(submitted); }
+            catch (OperationCanceledException) { }
+        }
     }
 
     private async Task<string> WaitForKeyboardInputAsync(string status, CancellationToken token)

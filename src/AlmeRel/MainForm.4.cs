@@ -270,6 +270,11 @@ public sealed partial class MainForm : Form
             _awaitingDecision = true;
             ShowDecisionZones(true);
         }
+        catch (OperationCanceledException)
+        {
+            // A lesson part started by this answer was cancelled by STOP, a drill or REPEAT
+            // LESSON, which have already set the screen.
+        }
         catch (Exception ex)
         {
             // Any exception restores a usable speak button, labelled TRY AGAIN if this target

@@ -698,8 +698,10 @@ public sealed partial class MainForm
             _voiceAttempt = 0;
             _awaitingDecision = false;
 
-            if (_lessonCancellation is null || _lessonCancellation.IsCancellationRequested)
-                _lessonCancellation = new CancellationTokenSource();
+            // The running sequence, such as the hidden response exercise, is cancelled so that
+            // only the new teaching pass drives the lesson.
+            CancelLessonSequence();
+            _lessonCancellation = new CancellationTokenSource();
 
             lblBottomStatus.Text = "REPEAT LESSON — Listen to the five-character group again.";
             await RunBeginnerGroupTeachingAsync(_lessonCancellation.Token);

@@ -200,6 +200,20 @@ public sealed class MainWindowLessonTests
     });
 
     [Fact]
+    public void RepeatLessonButton_DuringTheHiddenCopy_TeachesTheGroupAlone() => UiThread.Run(() =>
+    {
+        SavedLesson("REPEAT", 1, 1, "E", "K", "M");
+        using var window = StartOnSavedLesson("YES");
+        Answer(window, "NO");
+        var repeat = window.Get<Button>("btnNewTarget");
+        Assert.True(window.WaitFor(() => repeat.Visible && repeat.Enabled), "the repeat button was not offered");
+        repeat.PerformClick();
+        Assert.True(window.WaitFor(() => window.Text("lblTarget") == "REPEAT?"), "the group was not taught again");
+        // K is sent three times, and the copy exercise it replaced sends nothing.
+        Assert.Equal(3, window.PlayedFiles().Length);
+    });
+
+    [Fact]
     public void SavedLesson_ADrillChosenAtTheQuestion_KeepsItsScreen() => UiThread.Run(() =>
     {
         SavedLesson("REPEAT", 1, 1, "E", "K");
