@@ -454,12 +454,16 @@ public sealed partial class MainForm : Form
             }
 
             // On NO, the context saved by AskQuitConfirmationAsync decides the return path: re-ask
-            // the repeat question, replay the current item, or just reopen the window.
+            // the repeat question, replay the current item, or just reopen the window. A quit
+            // asked from a pause resumes the session, so the pause is cleared as well.
             if (declined)
             {
                 NovicePauseContext returnContext = _quitReturnContext;
                 _awaitingQuitConfirmation = false;
                 _quitReturnContext = NovicePauseContext.None;
+                _novicePaused = false;
+                _savedSessionParked = false;
+                _novicePauseContext = NovicePauseContext.None;
                 SetTrainingResponseOpen(false);
                 lblCoachMessage.Text = "Let's continue.";
                 await _coachVoice.SpeakAndWaitAsync("Resuming session.", CancellationToken.None);

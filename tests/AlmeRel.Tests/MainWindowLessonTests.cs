@@ -137,7 +137,8 @@ public sealed class MainWindowLessonTests
         Answer(window, "SET SPEED 12");
         Assert.Equal(("SET SPEED 12", "12", "12.0"), (window.Text("lblResponse"), window.Text("lblWpm"), window.Text("lblEffective")));
 
-        foreach (var (command, shown) in new[] { ("REPEAT ITEM", ""), ("PAUSE SESSION", "PAUSED"), ("RESUME SESSION", ""), ("SAVE SESSION", "SAVED"), ("CONTINUE SESSION", "") })
+        foreach (var (command, shown) in new[] { ("REPEAT ITEM", ""), ("PAUSE SESSION", "PAUSED"), ("RESUME SESSION", ""), ("SAVE SESSION", "SAVED"), ("CONTINUE SESSION", ""),
+                     ("PAUSE SESSION", "PAUSED"), ("QUIT SESSION", "QUIT SESSION?"), ("NO", "") })
         {
             var played = window.PlayedFiles().Length;
             Answer(window, command);
