@@ -113,10 +113,13 @@ internal sealed class HelpForm : Form
             return;
         }
 
+        // The logo is released with the dialog, which also frees the lock on its file.
+        var logo = Image.FromFile(path);
+        Disposed += (_, _) => logo.Dispose();
         Controls.Add(new PictureBox
         {
             Bounds = bounds,
-            Image = Image.FromFile(path),
+            Image = logo,
             SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Color.White
         });

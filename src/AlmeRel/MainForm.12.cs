@@ -25,7 +25,9 @@ namespace AlmeRel
         private async Task PromptForStudentResponseAsync(CancellationToken token)
         {
             lblTarget.Text      = "YOUR RESPONSE";
+            var replacedFont    = lblTarget.Font;
             lblTarget.Font      = new Font(lblTarget.Font.FontFamily, 28f, lblTarget.Font.Style);
+            replacedFont.Dispose();
             lblResponse.Text    = "";
             // The caption depends on the attempt count: 0 gives SPEAK, and any later attempt gives
             // TRY AGAIN.

@@ -57,11 +57,12 @@ public sealed partial class MainForm : Form
         try
         {
             // The field is cleared before the await so no other path can reuse or stop this engine
-            // while recognition runs; the local copy is disposed once the result is back.
+            // while recognition runs; the local copy is disposed once recognition ends, even when
+            // it fails.
             WhisperSpeechEngine engine = _activeSpeechEngine;
             _activeSpeechEngine = null;
-            speechResult = await engine.StopAndRecognizeAsync(CancellationToken.None);
-            engine.Dispose();
+            try { speechResult = await engine.StopAndRecognizeAsync(CancellationToken.None); }
+            finally { engine.Dispose(); }
             // On a failed recognition the response window is reopened so the learner can simply
             // speak again, and nothing is graded.
             if (!speechResult.Success)

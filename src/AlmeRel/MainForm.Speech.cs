@@ -246,7 +246,7 @@ public sealed partial class MainForm
         "sierra" or "victor" or "whisky" or "yankee" or "george" or
         "are" or "bee" or "cee" or "cue" or "eff" or "eye" or "ell" or "ess" or "gee" or "kay" or "pee" or
         "you" or "vee" or "why" or "zed" or "zee" or "ay" or "be" or "ee" or "ef" or "el" or "em" or
-        "en" or "oh" => true,
+        "en" or "oh" or "ex" or "to" or "too" or "tree" or "for" or "ate" => true,
         _ => false
     };
 

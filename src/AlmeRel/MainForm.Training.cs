@@ -659,7 +659,9 @@ public sealed partial class MainForm
         btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
 
         lblTarget.Text = "YOUR RESPONSE";
+        var replacedFont = lblTarget.Font;
         lblTarget.Font = new Font(lblTarget.Font.FontFamily, 28f, lblTarget.Font.Style);
+        replacedFont.Dispose();
         lblResponse.Text = "COPY THE GROUP";
         lblCoachMessage.Text = "Repeat each character as you hear it.";
         lblBottomStatus.Text = "RESPONSE — CWC sends each character hidden, then asks you to respond.";

@@ -221,7 +221,9 @@ internal sealed class SettingsForm : Form
         panel.Controls.Add(new Label { Text = label, ForeColor = Color.Gainsboro, Bounds = new Rectangle(28, y, 180, 28), Font = new Font("Segoe UI", 10), TextAlign = ContentAlignment.MiddleLeft });
         control.Location = new Point(245, y);
         panel.Controls.Add(control);
-        // Each row gets its own ToolTip instance.
-        new ToolTip().SetToolTip(control, tip);
+        // Each row gets its own ToolTip instance, released with the row's control.
+        var toolTip = new ToolTip();
+        toolTip.SetToolTip(control, tip);
+        control.Disposed += (_, _) => toolTip.Dispose();
     }
 }

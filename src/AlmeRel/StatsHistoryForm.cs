@@ -164,7 +164,8 @@ internal sealed class StatsHistoryForm : Form
         // matched regardless of case.
         var qso = sessions.Where(s => s.Mode.Equals("WORK ME", StringComparison.OrdinalIgnoreCase)).Sum(ParseQsoCount);
         // Clearing first keeps a refresh from adding a second set of cards after the seven that
-        // are already there.
+        // are already there. The old cards are disposed, not only removed.
+        foreach (var card in _cards.Controls.Cast<Control>().ToArray()) card.Dispose();
         _cards.Controls.Clear();
         AddCard("SESSIONS", completed.ToString());
         AddCard("ACCURACY", trackedAccuracy is null ? "--" : $"{trackedAccuracy.Value:F0}%");

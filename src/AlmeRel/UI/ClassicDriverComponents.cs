@@ -31,6 +31,9 @@ public int Value{get=>_targetValue;set{_targetValue=Math.Clamp(value,0,100);if(!
 
 public AnalogSignalMeter(){DoubleBuffered=true;MinimumSize=new Size(220,125);_needleTimer.Tick+=(_,_)=>AnimateNeedle();}
 
+// The needle timer goes with the meter, so it stops and no longer holds the closed control.
+protected override void Dispose(bool disposing){if(disposing) _needleTimer.Dispose();base.Dispose(disposing);}
+
 private void AnimateNeedle()
 {var delta=_targetValue-_displayValue;
 // Once the needle is within 0.35 of the target it snaps there. Example: target 100 from 0 moves to
