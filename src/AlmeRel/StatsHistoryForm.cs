@@ -164,8 +164,13 @@ internal sealed class StatsHistoryForm : Form
         // matched regardless of case.
         var qso = sessions.Where(s => s.Mode.Equals("WORK ME", StringComparison.OrdinalIgnoreCase)).Sum(ParseQsoCount);
         // Clearing first keeps a refresh from adding a second set of cards after the seven that
-        // are already there. The old cards are disposed, not only removed.
-        foreach (var card in _cards.Controls.Cast<Control>().ToArray()) card.Dispose();
+        // are already there. The old cards are disposed, not only removed, and so are their fonts.
+        foreach (var card in _cards.Controls.Cast<Control>().ToArray())
+        {
+            var fonts = card.Controls.Cast<Control>().Select(c => c.Font).ToArray();
+            card.Dispose();
+            foreach (var font in fonts) font.Dispose();
+        }
         _cards.Controls.Clear();
         AddCard("SESSIONS", completed.ToString());
         AddCard("ACCURACY", trackedAccuracy is null ? "--" : $"{trackedAccuracy.Value:F0}%");
