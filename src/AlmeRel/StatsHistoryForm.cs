@@ -325,14 +325,22 @@ internal sealed class StatsHistoryForm : Form
             _characterGrid.Columns[6].Width = 80;
             _characterGrid.Columns[7].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         }
-        // Colouring happens after binding because the grid rows exist only from then on. It reads
-        // the STATE text in column 1, and NEW rows keep the default Gainsboro colour.
-        foreach (DataGridViewRow row in _characterGrid.Rows)
+        // Colouring happens after binding because the grid rows exist only from then on. The grid
+        // binds again when its tab is first shown, which drops the row styles, so the rows are
+        // coloured after that binding too. It reads the STATE text in column 1, and NEW rows keep
+        // the default Gainsboro colour.
+        void Colour(object? sender, DataGridViewBindingCompleteEventArgs? e)
         {
-            var state = Convert.ToString(row.Cells[1].Value) ?? string.Empty;
-            if (state == "MASTERED") row.DefaultCellStyle.ForeColor = MeldanixDialogTheme.Green;
-            else if (state == "LEARNING") row.DefaultCellStyle.ForeColor = MeldanixDialogTheme.Gold;
+            foreach (DataGridViewRow row in _characterGrid.Rows)
+            {
+                var state = Convert.ToString(row.Cells[1].Value) ?? string.Empty;
+                if (state == "MASTERED") row.DefaultCellStyle.ForeColor = MeldanixDialogTheme.Green;
+                else if (state == "LEARNING") row.DefaultCellStyle.ForeColor = MeldanixDialogTheme.Gold;
+            }
         }
+        _characterGrid.DataBindingComplete -= Colour;
+        _characterGrid.DataBindingComplete += Colour;
+        Colour(null, null);
     }
 
     /// <summary>
