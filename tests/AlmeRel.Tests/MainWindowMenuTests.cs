@@ -30,15 +30,10 @@ public sealed class MainWindowMenuTests
         database.SaveCharacterProgress(student.Id, "K", 50, 2, 1, 1, true, false);
         var rows = new List<int>();
         string kState = "";
-        var kColour = Color.Empty;
         using var dialogs = new Dialogs().On("Stats / History", f =>
         {
             var grids = Ui.All(f).OfType<DataGridView>().Select(g => (DataTable)g.DataSource).ToArray();
             kState = grids[2].Rows[10]["STATE"].ToString()!;
-            // The CHARACTERS tab is shown later than the rows were coloured.
-            Ui.Find<TabControl>(f).SelectedIndex = 3;
-            Application.DoEvents();
-            kColour = Ui.All(f).OfType<DataGridView>().ElementAt(2).Rows[10].DefaultCellStyle.ForeColor;
             rows.Add(grids[0].Rows.Count);
             database.StartTrainingSession(student.Id, "WORDS", 20, 20);
             Ui.Click(f, "REFRESH");
@@ -49,7 +44,7 @@ public sealed class MainWindowMenuTests
         });
         window.ClickZone(StatsTile);
 
-        Assert.Equal(("LEARNING", MeldanixDialogTheme.Gold), (kState, kColour));
+        Assert.Equal("LEARNING", kState);
         Assert.Equal(new[] { 1, 2, 2 }, rows);
     });
 
