@@ -7,10 +7,8 @@
  * snapshot. The keyboard path uses one pending TaskCompletionSource, which the Enter handler
  * completes.
  */
-using AlmeRel.Data;
 using AlmeRel.Evaluation;
 using AlmeRel.HamRadio;
-using AlmeRel.Models;
 using AlmeRel.Speech;
 
 namespace AlmeRel;

@@ -9,10 +9,7 @@
  * isolated practice flow only when none is running, or else stops any session and resets the
  * shared labels for the chosen mode.
  */
-using AlmeRel.CW;
 using AlmeRel.UI;
-using Microsoft.Data.Sqlite;
-using AlmeRel.Training;
 
 #pragma warning disable CS8602
 #pragma warning disable CS8604

@@ -17,11 +17,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using NAudio.Wave;
-using AlmeRel.Data;
 using AlmeRel.Evaluation;
-using AlmeRel.Models;
-using AlmeRel.Speech;
 using AlmeRel.Training;
 
 namespace AlmeRel

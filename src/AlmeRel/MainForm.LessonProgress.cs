@@ -11,8 +11,6 @@
 using System.Drawing;
 using System.Text.Json;
 using System.Windows.Forms;
-using AlmeRel.CW;
-using AlmeRel.Data;
 using AlmeRel.Models;
 using AlmeRel.Speech;
 using AlmeRel.Training;

@@ -9,16 +9,12 @@
  */
 using System;
 
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 using System.Drawing;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using AlmeRel.Data;
-using AlmeRel.Models;
 using AlmeRel.Speech;
 using AlmeRel.Training;
 using Microsoft.Win32;

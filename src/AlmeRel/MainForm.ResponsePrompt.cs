@@ -10,10 +10,7 @@
 using System.Drawing;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using NAudio.Wave;
-using AlmeRel.Data;
 using AlmeRel.Training;
-using AlmeRel.Models;
 
 namespace AlmeRel
 {

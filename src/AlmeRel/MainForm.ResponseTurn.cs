@@ -7,12 +7,8 @@
  * _speechRecording, _activeSpeechEngine and _fasterPermissionTcs. AskFasterPermissionAsync creates
  * the pending answer, and TryResolveFasterPermission completes it.
  */
-using System.Drawing.Drawing2D;
-using System.Media;
-using AlmeRel.CW;
 using AlmeRel.Training;
 using AlmeRel.Speech;
-using AlmeRel.UI;
 
 namespace AlmeRel;
 

@@ -9,7 +9,6 @@
  * answers take two presses of the speak button: the first starts recording and the second stops it
  * and processes the audio.
  */
-using AlmeRel.Data;
 using AlmeRel.HamRadio;
 using AlmeRel.Models;
 using AlmeRel.Speech;

@@ -11,7 +11,6 @@
  * flag is still set.
  */
 using System.Drawing;
-using NAudio.Wave;
 using AlmeRel.HamRadio;
 using AlmeRel.Training;
 

@@ -10,9 +10,7 @@
  */
 using System.Drawing;
 using AlmeRel.HamRadio;
-using AlmeRel.Models;
 using AlmeRel.Speech;
-using AlmeRel.Training;
 using AlmeRel.Evaluation;
 
 namespace AlmeRel;

@@ -10,7 +10,6 @@
  * re-ask the repeat question or replay the item.
  */
 using AlmeRel.HamRadio;
-using AlmeRel.Models;
 using AlmeRel.Evaluation;
 using AlmeRel.Speech;
 using AlmeRel.Training;

@@ -15,11 +15,9 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using AlmeRel.Data;
 using AlmeRel.HamRadio;
 using AlmeRel.Models;
 using AlmeRel.Speech;
-using AlmeRel.Training;
 
 namespace AlmeRel;
 

@@ -13,7 +13,6 @@ using System.Text.Json;
 using NAudio.Wave;
 using AlmeRel.Data;
 using AlmeRel.HamRadio;
-using AlmeRel.Models;
 using AlmeRel.Speech;
 using AlmeRel.Training;
 

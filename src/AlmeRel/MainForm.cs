@@ -7,9 +7,6 @@
  * 1200 by 704 pixels with no scaling, loads the face image when the asset file exists, calls
  * BuildLiveOverlays, and subscribes to Shown and FormClosing.
  */
-using System.Security.Cryptography;
-using System.Text.Json;
-using NAudio.Wave;
 using AlmeRel.CW;
 using AlmeRel.Data;
 using AlmeRel.HamRadio;

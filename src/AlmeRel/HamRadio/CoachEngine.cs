@@ -9,7 +9,6 @@
  */
 using System.Linq;
 using AlmeRel.Data;
-using AlmeRel.Models;
 
 namespace AlmeRel.HamRadio;
 

@@ -2,12 +2,6 @@
  * Modal dialog that asks for a starting sending speed in words per minute. It returns OK or Cancel
  * through its two buttons.
  */
-using System.Drawing.Drawing2D;
-using System.Windows.Forms.VisualStyles;
-using NAudio.Wave;
-using AlmeRel.Data;
-using AlmeRel.Speech;
-using AlmeRel.Training;
 namespace AlmeRel.UI;
 
 internal sealed class StartupSpeedForm:Form
