@@ -10,6 +10,7 @@
 using AlmeRel.Evaluation;
 using AlmeRel.HamRadio;
 using AlmeRel.Speech;
+using AlmeRel.UI;
 
 namespace AlmeRel;
 
@@ -257,9 +258,9 @@ public sealed partial class MainForm : Form
 
         _callsignPracticeCorrect++;
         lblTarget.Text = _callsignPracticeTarget;
-        lblTarget.ForeColor = Color.FromArgb(112, 226, 60);
+        lblTarget.ForeColor = RadioTheme.Green;
         lblResponse.Text = "CORRECT";
-        lblResponse.ForeColor = Color.FromArgb(112, 226, 60);
+        lblResponse.ForeColor = RadioTheme.Green;
         lblCoachMessage.Text = "CONFIRMED — " + _callsignPracticeTarget;
         lblBottomStatus.Text = "CALLSIGNS — Correct. Preparing another random callsign.";
 
@@ -492,7 +493,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        var words30To39 = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        var numberWords = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             ["five"] = 5,
             ["six"] = 6,
@@ -519,13 +520,13 @@ public sealed partial class MainForm : Form
         // Only the first tail word is looked up. A tens word from twenty to fifty can take a
         // following unit word from five to nine, so [twenty, five] gives 25. "sixty five" stays
         // 60, and "twenty three" gives 20 because three is not in the table.
-        if (tail.Length >= 1 && words30To39.TryGetValue(tail[0], out var tensOrWord))
+        if (tail.Length >= 1 && numberWords.TryGetValue(tail[0], out var tensOrWord))
         {
             var value = tensOrWord;
 
             if (value is 20 or 30 or 40 or 50 &&
                 tail.Length >= 2 &&
-                words30To39.TryGetValue(tail[1], out var units) &&
+                numberWords.TryGetValue(tail[1], out var units) &&
                 units is >= 5 and <= 9)
             {
                 value += units;

@@ -132,8 +132,8 @@ namespace AlmeRel
                     NextTarget();
             };
             Controls.Add(btnNewTarget);
-            // The button starts hidden and disabled. In the shown code, only the VoiceCheck branch
-            // of SelectTrainerMode sets it visible and enabled again.
+            // The button starts hidden and disabled. The VoiceCheck branch of SelectTrainerMode and
+            // the beginner group lesson show and enable it again.
             btnNewTarget.Visible = false; btnNewTarget.Enabled = false;
             btnNewTarget.BringToFront();
 
@@ -161,7 +161,6 @@ namespace AlmeRel
             btnSpeak.ForeColor = Color.White;
             btnSpeak.Font = new Font("Segoe UI", 10, FontStyle.Bold);
             btnSpeak.Text = "MIC OFF";
-            btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
             btnSpeak.Cursor = Cursors.Hand;
             btnSpeak.UseVisualStyleBackColor = false;
             btnSpeak.Click += (_, _) => { };
@@ -278,7 +277,7 @@ namespace AlmeRel
         /// </summary>
         private void OpenKeyboardCwPractice()
         {
-            using var form = new UI.KeyboardCwForm(_wpm, _toneHz, _cwVolume);
+            using var form = new KeyboardCwForm(_wpm, _toneHz, _cwVolume);
             form.ShowDialog(this);
         }
         /// <summary>
@@ -366,7 +365,7 @@ namespace AlmeRel
             }
             if (mode == TrainerMode.WorkMe)
             {
-                if (!_workMeActive && !_voiceCheckActive && !_callsignPracticeActive && !_qsoPracticeActive && !_workMeActive)
+                if (!_workMeActive && !_voiceCheckActive && !_callsignPracticeActive && !_qsoPracticeActive)
                 {
                     CancelReturningStudentPromptForIsolatedMode();
                     BeginIsolatedWorkMeAsync();
@@ -375,7 +374,7 @@ namespace AlmeRel
             }
             // While any isolated flow is active, the Home, Characters, Words and Stats tiles are
             // ignored, so the running flow keeps the screen.
-            if (_voiceCheckActive || _callsignPracticeActive || _qsoPracticeActive || _workMeActive || _workMeActive)
+            if (_voiceCheckActive || _callsignPracticeActive || _qsoPracticeActive || _workMeActive)
                 return;
             // Stats opens as a modal window and needs a selected student. It does not stop the
             // session or change _trainerMode, so training state is the same after the window

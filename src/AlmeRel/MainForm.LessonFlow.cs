@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlmeRel.Evaluation;
 using AlmeRel.Training;
+using AlmeRel.UI;
 
 namespace AlmeRel
 {
@@ -257,7 +258,7 @@ namespace AlmeRel
                 && !_targetedWeakPractice
                 && _beginnerCopyPhase;
 
-            lblTarget.Text = strictCopyRecord ? "LISTEN" : "LISTEN";
+            lblTarget.Text = "LISTEN";
             lblResponse.Text = _assessmentMode ? "COPY" : (strictCopyRecord ? "RESPONSE" : "LISTEN");
             lblResponse.ForeColor = Color.FromArgb(234, 180, 62);
             lblCoachMessage.Text = _assessmentMode
@@ -393,7 +394,7 @@ namespace AlmeRel
                 }
 
                 lblResponse.Text = "CORRECT!";
-                lblResponse.ForeColor = Color.FromArgb(112, 226, 60);
+                lblResponse.ForeColor = RadioTheme.Green;
                 lblCoachMessage.Text =
                     _voiceAttempt == 0
                         ? "Good copy."
@@ -663,8 +664,7 @@ namespace AlmeRel
                 if (!_sessionActive) return;
                 // A rejected student response is not additional copy practice.
                 // Continue to the next item without interrupting the lesson.
-                if (_lessonAdvanceInProgress)
-                    _lessonAdvanceInProgress = false;
+                _lessonAdvanceInProgress = false;
                 await AdvanceTrainingPreviewAsync();
                 return;
             }

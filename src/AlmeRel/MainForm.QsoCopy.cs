@@ -16,8 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlmeRel.Speech;
-using AlmeRel.Training;
-using Microsoft.Win32;
+using AlmeRel.UI;
 
 namespace AlmeRel;
 
@@ -368,7 +367,7 @@ public sealed partial class MainForm : Form
             $"CALLSIGN: {_qsoPracticeCallsign}   RST: {_qsoPracticeRst}   NAME: {_qsoPracticeName}   QTH: {_qsoPracticeQth}";
 
         lblTarget.Text = "QSO COPY";
-        lblTarget.ForeColor = Color.FromArgb(112, 226, 60);
+        lblTarget.ForeColor = RadioTheme.Green;
         lblResponse.Text = truth;
         lblResponse.ForeColor = Color.WhiteSmoke;
         lblCoachMessage.Text = truth;

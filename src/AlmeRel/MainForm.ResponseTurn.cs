@@ -133,14 +133,14 @@ public sealed partial class MainForm : Form
         // this call takes 7 and the window closes during StartRecordingAsync, the count becomes 8
         // and the check below disposes the engine.
         int generation = ++_autoListenGeneration;
-        AlmeRel.Speech.WhisperSpeechEngine? engine = null;
+        WhisperSpeechEngine? engine = null;
         bool keepListening = false;
 
         try
         {
             // Any previous engine is cancelled first, so only one engine records at a time.
             CancelActiveSpeech();
-            engine = new AlmeRel.Speech.WhisperSpeechEngine(WhisperModelManager.ModelPath);
+            engine = new WhisperSpeechEngine(WhisperModelManager.ModelPath);
             _activeSpeechEngine = engine;
 
             await engine.StartRecordingAsync();
@@ -200,13 +200,13 @@ public sealed partial class MainForm : Form
                 ? "PAUSED — MIC ON • Say RESUME SESSION or STOP SESSION."
                 : "TALK — CWC is listening for your answer or command.";
 
-            // The mode is 3 while paused or parked, 2 for word items and 1 otherwise, and it is
-            // passed with the 850 ms gap to the engine.
-            int utteranceCloseMode = _novicePaused || _savedSessionParked ? 3
+            // The silence threshold is 3 while paused or parked, 2 for word items and 1 otherwise,
+            // and it is passed with the 850 ms gap to the engine.
+            int silenceThreshold = _novicePaused || _savedSessionParked ? 3
                 : _currentLessonItem?.Kind == LessonMaterialKind.Word ? 2
                 : 1;
 
-            await engine.WaitForUtteranceEndAsync(CancellationToken.None, null, utteranceCloseMode, autoCloseGapMs);
+            await engine.WaitForUtteranceEndAsync(CancellationToken.None, null, silenceThreshold, autoCloseGapMs);
 
             // A stale result is dropped, and keepListening stays false, so no restart follows.
             if (generation != _autoListenGeneration
@@ -376,8 +376,7 @@ public sealed partial class MainForm : Form
             await Task.Delay(normalPauseMs, token);
         }
 
-        bool fifty = await AskFasterPermissionAsync(token);
-        if (fifty)
+        if (await AskFasterPermissionAsync(token))
         {
             // Speed is 1.5 times, rounded and clamped to 5–60, and effective wpm may not exceed
             // it. At 20 wpm and 12 effective wpm this gives 30 and 18, with a pause of 3600 / 18 =

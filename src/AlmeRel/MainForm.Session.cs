@@ -332,7 +332,7 @@ public sealed partial class MainForm : Form
     private static Label LiveLabel(int x, int y, int w, int h, float size, Color color) => new()
     {
         Bounds = new Rectangle(x, y, w, h),
-        BackColor = Color.FromArgb(1, 5, 6),
+        BackColor = RadioTheme.Display,
         ForeColor = color,
         Font = new Font("Segoe UI", size, FontStyle.Bold),
         TextAlign = ContentAlignment.MiddleRight
@@ -390,9 +390,8 @@ public sealed partial class MainForm : Form
 
     private void UpdateClock()
     {
-        var now = DateTime.Now;
         // Uses local time and upper-cases the whole string, including the month abbreviation.
-        lblDateTime.Text = now.ToString("MMM dd  h:mm tt").ToUpperInvariant();
+        lblDateTime.Text = DateTime.Now.ToString("MMM dd  h:mm tt").ToUpperInvariant();
     }
 
     /// <summary>
@@ -419,10 +418,10 @@ public sealed partial class MainForm : Form
             btnSpeak.Text = "MIC OFF";
             btnSpeak.BackColor = Color.FromArgb(150, 24, 20);
             btnSpeak.Enabled = true;
-            var heard = MessageBox.Show(this, "DO YOU WANT TO USE A MICROPHONE?", "MELDANIX CW Coach — Input Method", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            var microphoneAnswer = MessageBox.Show(this, "DO YOU WANT TO USE A MICROPHONE?", "MELDANIX CW Coach — Input Method", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             // The answer to the prompt fixes whether answers come by voice or from the keyboard
             // only.
-            SetStudentInputMode(heard == DialogResult.Yes ? StudentInputMode.Voice : StudentInputMode.Keyboard);
+            SetStudentInputMode(microphoneAnswer == DialogResult.Yes ? StudentInputMode.Voice : StudentInputMode.Keyboard);
 
             // CW speed is the key timing decision. Offer it before any
             // resume prompt so the tutorial starts with correctly spaced

@@ -9,6 +9,7 @@
  * stopped on an error or been cancelled through _voiceCheckCancellation.
  */
 using System.Drawing;
+using System.Text.RegularExpressions;
 using AlmeRel.HamRadio;
 using AlmeRel.Speech;
 using AlmeRel.Evaluation;
@@ -184,11 +185,11 @@ public sealed partial class MainForm
 
         // Lowercases the text and turns every character except letters, digits, whitespace and
         // hyphens into a space; "x-ray" is then joined into "xray" so it can match as one word.
-        string cleaned = System.Text.RegularExpressions.Regex.Replace(rawText.ToLowerInvariant(), @"[^a-z0-9\s-]", " ")
+        string cleaned = Regex.Replace(rawText.ToLowerInvariant(), @"[^a-z0-9\s-]", " ")
             .Replace("x-ray", "xray");
         // Drops filler words such as "callsign", "repeat" and "my", so "my callsign is kilo one
         // quebec zulu" leaves just the four phonetic words.
-        List<string> words = System.Text.RegularExpressions.Regex.Split(cleaned, @"\s+")
+        List<string> words = Regex.Split(cleaned, @"\s+")
             .Where(t => !string.IsNullOrWhiteSpace(t) && t != "callsign" && t != "call" && t != "sign" &&
                         t != "repeat" && t != "the" && t != "is" && t != "my" && t != "it")
             .ToList();
@@ -467,8 +468,8 @@ public sealed partial class MainForm
         {
             // The raw text is normalized with the target as a hint, and then only a Pass
             // assessment counts.
-            string expectedCharacter = HamNormalizer.NormalizeForExpectedTarget(rawText, _voiceCheckTarget);
-            if (ResponseComparer.Evaluate(_voiceCheckTarget, expectedCharacter).Assessment != SpeechAssessmentLevel.Pass)
+            string normalizedResponse = HamNormalizer.NormalizeForExpectedTarget(rawText, _voiceCheckTarget);
+            if (ResponseComparer.Evaluate(_voiceCheckTarget, normalizedResponse).Assessment != SpeechAssessmentLevel.Pass)
             {
                 lblCoachMessage.Text = $"Character {_voiceCheckTarget} was not understood. Stay on this test and try again.";
                 await _coachVoice.SpeakAndWaitAsync($"I did not understand {_voiceCheckTarget}. Please say {_voiceCheckTarget} again.", token);
@@ -546,7 +547,7 @@ public sealed partial class MainForm
             bool yes = !no && words.Any(w => w is "yes" or "yeah" or "yep" or "sure" or "okay" or "ok");
             // A speed command outranks yes and no, so "no, set speed 25" moves straight to a 25
             // WPM test.
-            if (TryParseVoiceCheckSpeed(rawText, out int newSpeed))
+            if (TryParseVoiceCheckSpeed(rawText, out _))
             {
                 _voiceCheckPhase = VoiceCheckPhase.SetSpeed;
                 // Re-enters the grader with the same text, which parses the speed again in the

@@ -13,6 +13,7 @@ using AlmeRel.HamRadio;
 using AlmeRel.Evaluation;
 using AlmeRel.Speech;
 using AlmeRel.Training;
+using AlmeRel.UI;
 
 namespace AlmeRel;
 
@@ -193,7 +194,7 @@ public sealed partial class MainForm : Form
                 }
 
                 lblResponse.Text = "Correct!";
-                lblResponse.ForeColor = Color.FromArgb(112, 226, 60);
+                lblResponse.ForeColor = RadioTheme.Green;
                 // Without a current operator, fixed feedback is used; otherwise the coach engine
                 // records the success for that operator and target, flagging whether a retry was
                 // needed.
@@ -298,9 +299,7 @@ public sealed partial class MainForm : Form
 
         // Post-increment means the index stored in the field is always one ahead of the hint now
         // shown.
-        string command = commands[_commandReminderIndex++ % commands.Length];
-
-        lblTargetCommandHint.Text = command;
+        lblTargetCommandHint.Text = commands[_commandReminderIndex++ % commands.Length];
     }
 
     /// <summary>
@@ -315,10 +314,8 @@ public sealed partial class MainForm : Form
             "QUIT CALLSIGN"
         ];
 
-        string command = commands[
+        lblTargetCommandHint.Text = commands[
             _callsignCommandReminderIndex++ % commands.Length];
-
-        lblTargetCommandHint.Text = command;
     }
 
     /// <summary>
@@ -334,10 +331,8 @@ public sealed partial class MainForm : Form
             "QUIT QSO"
         ];
 
-        string command = commands[
+        lblTargetCommandHint.Text = commands[
             _qsoCommandReminderIndex++ % commands.Length];
-
-        lblTargetCommandHint.Text = command;
     }
 
     /// <summary>
@@ -425,7 +420,7 @@ public sealed partial class MainForm : Form
             }
 
             lblResponse.Text = $"SET SPEED {_wpm}";
-            lblResponse.ForeColor = Color.FromArgb(112, 226, 60);
+            lblResponse.ForeColor = RadioTheme.Green;
             lblCoachMessage.Text = $"Current CW speed set to {_wpm} WPM.";
             lblBottomStatus.Text = $"SET SPEED {_wpm} — Adaptive training remains active.";
             await _coachVoice.SpeakAndWaitAsync($"Speed set to {_wpm} words per minute.", CancellationToken.None);
@@ -843,8 +838,7 @@ public sealed partial class MainForm : Form
             return string.Empty;
         }
 
-        string lowered = rawText.ToLowerInvariant();
-        string cleaned = new(lowered
+        string cleaned = new(rawText.ToLowerInvariant()
             .Select(ch => char.IsLetter(ch) || char.IsWhiteSpace(ch) ? ch : ' ')
             .ToArray());
         return string.Join(' ', cleaned.Split(' ', StringSplitOptions.RemoveEmptyEntries));

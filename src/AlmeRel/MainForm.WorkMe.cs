@@ -13,6 +13,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AlmeRel.HamRadio;
@@ -151,7 +152,7 @@ public sealed partial class MainForm : Form
     private async Task BeginIsolatedWorkMeAsync()
     {
         if (_workMeActive || _voiceCheckActive || _callsignPracticeActive || _qsoPracticeActive ||
-            _workMeActive || !WhisperModelManager.IsModelReady || _currentOperator is null)
+            !WhisperModelManager.IsModelReady || _currentOperator is null)
             return;
 
         // A resumable novice session needs an active character-training run that is not an
@@ -288,7 +289,7 @@ public sealed partial class MainForm : Form
         // A blank or missing callsign falls back to "OM", so {STUDENT} is always replaced with
         // text. For example "{student} DE ..." becomes "OM DE ..." because the match ignores case.
         if (string.IsNullOrWhiteSpace(studentCallsign)) studentCallsign = "OM";
-        _workMeExchange = System.Text.RegularExpressions.Regex.Replace(qso.QsoText, System.Text.RegularExpressions.Regex.Escape("{STUDENT}"), studentCallsign, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        _workMeExchange = Regex.Replace(qso.QsoText, Regex.Escape("{STUDENT}"), studentCallsign, RegexOptions.IgnoreCase);
         _workMeQuestions = BuildWorkMeQuestionSet(qso);
         _workMeQuestionIndex = 0;
         _workMeCorrect = 0;
@@ -320,12 +321,12 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Picks up to five questions, in random order, from the QSO fields that hold an answer.
     /// </summary>
-    private static List<(string Key, string Spoken, string Expected)> BuildWorkMeQuestionSet(PracticeQso qso)
+    private static List<(string Key, string Spoken, string Answer)> BuildWorkMeQuestionSet(PracticeQso qso)
     {
         // An AMP of "NONE" is dropped along with blank fields. For example, a QSO with blank
         // weather and amplifier "none" leaves seven candidates, and five are chosen. A QSO with
         // only three filled fields yields three questions, and one with none yields an empty list.
-        var all = new List<(string Key, string Spoken, string Expected)>
+        return new List<(string Key, string Spoken, string Answer)>
         {
             ("CALL", "WHAT WAS THE CALLSIGN?", qso.Callsign),
             ("RST", "WHAT WAS YOUR R S T?", qso.Rst),
@@ -336,20 +337,18 @@ public sealed partial class MainForm : Form
             ("PWR", "WHAT POWER WAS BEING RUN?", qso.Power),
             ("WX", "WHAT WAS THE WEATHER?", qso.Weather),
             ("AMP", "WHAT AMPLIFIER WAS BEING USED?", qso.Amplifier)
-        }.Where(x => !string.IsNullOrWhiteSpace(x.Expected) &&
-                     !(x.Key == "AMP" && x.Expected.Equals("NONE", StringComparison.OrdinalIgnoreCase)))
+        }.Where(x => !string.IsNullOrWhiteSpace(x.Answer) &&
+                     !(x.Key == "AMP" && x.Answer.Equals("NONE", StringComparison.OrdinalIgnoreCase)))
          .OrderBy(_ => Random.Shared.Next())
          .Take(5)
          .ToList();
-
-        return all;
     }
 
     private string CurrentWorkMeQuestion()
     {
         // An index out of range returns the "WORK ME" text instead of throwing; the question list
         // must already be built.
-        if (_workMeQuestionIndex < 0 || _workMeQuestionIndex >= _workMeQuestions!.Count)
+        if (_workMeQuestionIndex < 0 || _workMeQuestionIndex >= _workMeQuestions.Count)
             return "WORK ME";
         return _workMeQuestions[_workMeQuestionIndex].Spoken;
     }
@@ -361,7 +360,7 @@ public sealed partial class MainForm : Form
     private async Task AskCurrentWorkMeQuestionAsync(CancellationToken token)
     {
         if (!_workMeActive || token.IsCancellationRequested ||
-            _workMeQuestionIndex >= _workMeQuestions!.Count)
+            _workMeQuestionIndex >= _workMeQuestions.Count)
             return;
 
         var currentQuestion = CurrentWorkMeQuestion();

@@ -10,11 +10,10 @@
  */
 using System.Drawing;
 using System.Text.Json;
-using NAudio.Wave;
-using AlmeRel.Data;
+using System.Text.RegularExpressions;
 using AlmeRel.HamRadio;
 using AlmeRel.Speech;
-using AlmeRel.Training;
+using AlmeRel.UI;
 
 namespace AlmeRel;
 
@@ -205,7 +204,7 @@ public sealed partial class MainForm : Form
             _workMeCorrect++;
             _workMeAnswersCorrect++;
             lblResponse.Text = "CORRECT";
-            lblResponse.ForeColor = Color.FromArgb(112, 226, 60);
+            lblResponse.ForeColor = RadioTheme.Green;
             lblCoachMessage.Text = "CORRECT — " + currentQ.Answer;
             await _coachVoice.SpeakAndWaitAsync("Correct.", token);
         }
@@ -258,15 +257,15 @@ public sealed partial class MainForm : Form
         var norm = HamNormalizer.Normalize(heard);
         var expNorm = HamNormalizer.Normalize(expected);
 
-        var heardAlnum = System.Text.RegularExpressions.Regex.Replace(norm.ToUpperInvariant(), "[^A-Z0-9]", "");
-        var expectedAlnum = System.Text.RegularExpressions.Regex.Replace(expNorm.ToUpperInvariant(), "[^A-Z0-9]", "");
+        var heardAlnum = Regex.Replace(norm.ToUpperInvariant(), "[^A-Z0-9]", "");
+        var expectedAlnum = Regex.Replace(expNorm.ToUpperInvariant(), "[^A-Z0-9]", "");
 
         // If normalization leaves nothing, the raw text stripped to letters and digits is used
         // instead, so a reply is never compared as empty by accident.
         if (string.IsNullOrWhiteSpace(heardAlnum))
-            heardAlnum = System.Text.RegularExpressions.Regex.Replace(heard.ToUpperInvariant(), "[^A-Z0-9]", "");
+            heardAlnum = Regex.Replace(heard.ToUpperInvariant(), "[^A-Z0-9]", "");
         if (string.IsNullOrWhiteSpace(expectedAlnum))
-            expectedAlnum = System.Text.RegularExpressions.Regex.Replace(expected.ToUpperInvariant(), "[^A-Z0-9]", "");
+            expectedAlnum = Regex.Replace(expected.ToUpperInvariant(), "[^A-Z0-9]", "");
 
         // For a callsign the heard text must contain the whole normalized target, so a partial
         // callsign does not pass. The opposite direction used for other keys is not tried.
@@ -284,8 +283,8 @@ public sealed partial class MainForm : Form
         // As a last try, both strings go through CleanVoiceCommand and are compared without regard
         // to case, using the same two-way containment. CleanVoiceCommand keeps letters only, so an
         // all-digit answer such as an RST leaves nothing here and is not matched this way.
-        var cleanHeard = System.Text.RegularExpressions.Regex.Replace(CleanVoiceCommand(heard), "[^a-z0-9]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        var cleanExpected = System.Text.RegularExpressions.Regex.Replace(CleanVoiceCommand(expected), "[^a-z0-9]", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var cleanHeard = Regex.Replace(CleanVoiceCommand(heard), "[^a-z0-9]", "", RegexOptions.IgnoreCase);
+        var cleanExpected = Regex.Replace(CleanVoiceCommand(expected), "[^a-z0-9]", "", RegexOptions.IgnoreCase);
 
         return (cleanExpected.Length > 0 && cleanHeard.Contains(cleanExpected, StringComparison.OrdinalIgnoreCase))
             || (cleanHeard.Length > 0 && cleanExpected.Contains(cleanHeard, StringComparison.OrdinalIgnoreCase));
@@ -303,7 +302,7 @@ public sealed partial class MainForm : Form
         // Letter runs stay whole and digits are split, so "ABC123" becomes "ABC 1 2 3" and "599"
         // becomes "5 9 9".
         if (key == "RST" || key == "RIG" || key == "AMP")
-            return string.Join(" ", System.Text.RegularExpressions.Regex.Matches(answer, @"[A-Za-z]+|\d").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value));
+            return string.Join(" ", Regex.Matches(answer, @"[A-Za-z]+|\d").Cast<Match>().Select(m => m.Value));
         return answer;
     }
 

@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form
     /// Created in the constructor from _database, so it shares the same database object the form
     /// uses directly.
     /// </summary>
-    private readonly HamRadio.CoachEngine _coachEngine;
+    private readonly CoachEngine _coachEngine;
     private OperatorProfile? _currentOperator;
     private bool _commandReminderIntroSpoken;
     private int _commandReminderIndex;
@@ -211,7 +211,7 @@ public sealed partial class MainForm : Form
     /// aligned with the face only because the client size is fixed and AutoScaleMode is None.
     /// </summary>
     private readonly Label lblSession = LiveLabel(145, 98, 34, 24, 10F, Color.WhiteSmoke);
-    private readonly Label lblMode = LiveLabel(348, 98, 122, 24, 10F, Color.FromArgb(112, 226, 60));
+    private readonly Label lblMode = LiveLabel(348, 98, 122, 24, 10F, RadioTheme.Green);
     private readonly Label lblTarget = LiveLabel(110, 186, 425, 82, 28F, Color.WhiteSmoke);
     private readonly Label lblTargetCommandHint = LiveLabel(135, 272, 380, 50, 22F, Color.FromArgb(234, 180, 62));
     /// <summary>
@@ -224,11 +224,11 @@ public sealed partial class MainForm : Form
     private readonly Label lblTopWpm = LiveLabel(596, 98, 42, 24, 10F, Color.WhiteSmoke);
     private readonly Label lblTopEffective = LiveLabel(818, 98, 58, 24, 10F, Color.WhiteSmoke);
     private readonly Label lblEffective = LiveLabel(806, 173, 55, 22, 10F, Color.WhiteSmoke);
-    private readonly Label lblAccuracy = LiveLabel(806, 198, 55, 22, 10F, Color.FromArgb(112, 226, 60));
+    private readonly Label lblAccuracy = LiveLabel(806, 198, 55, 22, 10F, RadioTheme.Green);
     private readonly Label lblFirstTry = LiveLabel(806, 223, 55, 22, 10F, Color.WhiteSmoke);
     private readonly Label lblRetry = LiveLabel(806, 248, 55, 22, 10F, Color.WhiteSmoke);
     private readonly Label lblTotal = LiveLabel(806, 273, 55, 22, 10F, Color.WhiteSmoke);
-    private readonly Label lblGaugeValue = LiveLabel(705, 379, 95, 42, 24F, Color.FromArgb(112, 226, 60));
+    private readonly Label lblGaugeValue = LiveLabel(705, 379, 95, 42, 24F, RadioTheme.Green);
     private readonly AccuracyGauge accuracyNeedle = new();
     private readonly AnalogSignalMeter signalMeter = new();
     private readonly Label lblScore = LiveLabel(660, 461, 150, 42, 22F, Color.WhiteSmoke);
@@ -278,7 +278,7 @@ public sealed partial class MainForm : Form
     private readonly Label _homeIdentity = DashboardLabel(20, 52, 550, 24, 10F, Color.WhiteSmoke, FontStyle.Regular);
     private readonly Label _homeLeft = DashboardLabel(20, 90, 270, 188, 10F, Color.WhiteSmoke, FontStyle.Regular);
     private readonly Label _homeRight = DashboardLabel(302, 90, 268, 188, 9F, Color.WhiteSmoke, FontStyle.Regular);
-    private readonly Label _homeRecommendation = DashboardLabel(20, 286, 550, 56, 10F, Color.FromArgb(112, 226, 60), FontStyle.Bold);
+    private readonly Label _homeRecommendation = DashboardLabel(20, 286, 550, 56, 10F, RadioTheme.Green, FontStyle.Bold);
     private readonly Button _appMenuButton = new();
     private readonly ContextMenuStrip _appMenu = new();
 
@@ -329,7 +329,7 @@ public sealed partial class MainForm : Form
     {
         // Field initializers run before this body, so _database already exists here; the readonly
         // engine can be assigned only in a constructor.
-        _coachEngine = new HamRadio.CoachEngine(_database);
+        _coachEngine = new CoachEngine(_database);
         Text = "MELDANIX CW Coach";
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedSingle;

@@ -252,7 +252,7 @@ WHERE NOT (length(Term) = 1 AND Term GLOB '[A-Z0-9]') AND Term NOT IN ({reloaded
 
         // Upserts each entry on the Term key. Single-character terms that already exist keep their
         // row and their students' progress, and only their descriptive columns are refreshed.
-        foreach (AlmeRel.Models.HamSpeakEntry entry in AlmeRel.HamRadio.HamSpeakDictionary.Entries)
+        foreach (HamSpeakEntry entry in AlmeRel.HamRadio.HamSpeakDictionary.Entries)
         {
             using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
@@ -338,7 +338,7 @@ VALUES(@Callsign,@Name,@Qth,@Rst,@Country,@Rig,@Antenna,@Power,@Weather,1);";
     /// Returns one active contact chosen by ORDER BY RANDOM(), or null when no active row remains
     /// after the exclusion is applied.
     /// </summary>
-    internal AlmeRel.Models.PracticeContact? GetRandomPracticeContact(string? excludeCallsign = null)
+    internal PracticeContact? GetRandomPracticeContact(string? excludeCallsign = null)
     {
         using SqliteConnection connection = OpenConnection();
         using SqliteCommand command = connection.CreateCommand();
@@ -423,7 +423,7 @@ VALUES(@Code,@Callsign,@Name,@Qth,@Rst,@Rig,@Antenna,@Power,@Weather,@Amplifier,
     /// Works like GetRandomPracticeContact, but the exclusion key is the conversation code rather
     /// than the callsign.
     /// </summary>
-    internal AlmeRel.Models.PracticeQso? GetRandomPracticeQso(string? excludeCode = null)
+    internal PracticeQso? GetRandomPracticeQso(string? excludeCode = null)
     {
         using SqliteConnection connection = OpenConnection();
         using SqliteCommand command = connection.CreateCommand();
@@ -445,7 +445,7 @@ ORDER BY RANDOM() LIMIT 1;";
     /// Never returns null. A term with no stored row comes back as a fresh object carrying only the
     /// normalized Term, with the other properties at their model defaults.
     /// </summary>
-    internal AlmeRel.Models.HamSpeakProgress GetHamSpeakProgress(long operatorProfileId, string term)
+    internal HamSpeakProgress GetHamSpeakProgress(long operatorProfileId, string term)
     {
         using SqliteConnection connection = OpenConnection();
         using SqliteCommand command = connection.CreateCommand();
@@ -474,10 +474,10 @@ WHERE OperatorProfileId = @OperatorId AND Term = @Term LIMIT 1;";
     /// Returns all HamSpeak progress records for an operator,
     /// most recently practiced first.
     /// </summary>
-    internal List<AlmeRel.Models.HamSpeakProgress> GetHamSpeakProgressForOperator(long operatorProfileId)
+    internal List<HamSpeakProgress> GetHamSpeakProgressForOperator(long operatorProfileId)
     {
         // The list stays empty when the student has no term progress.
-        var items = new List<AlmeRel.Models.HamSpeakProgress>();
+        var items = new List<HamSpeakProgress>();
         using SqliteConnection connection = OpenConnection();
         using SqliteCommand command = connection.CreateCommand();
         // Round-trip UTC strings have a fixed layout, so sorting the text orders rows by time. In
@@ -490,7 +490,7 @@ ORDER BY LastPracticedUtc DESC;";
         using SqliteDataReader reader = command.ExecuteReader();
         while (reader.Read())
         {
-            items.Add(new AlmeRel.Models.HamSpeakProgress
+            items.Add(new HamSpeakProgress
             {
                 Term = reader.GetString(0),
                 Attempts = reader.GetInt32(1),
@@ -507,10 +507,10 @@ ORDER BY LastPracticedUtc DESC;";
     /// returning the same values it wrote. The read and the write use separate connections, and the
     /// method adds one attempt on top of whatever the read returned.
     /// </summary>
-    internal AlmeRel.Models.HamSpeakProgress RecordHamSpeakResult(long operatorProfileId, string term, bool correct)
+    internal HamSpeakProgress RecordHamSpeakResult(long operatorProfileId, string term, bool correct)
     {
         string cleanTerm = term.Trim().ToUpperInvariant();
-        AlmeRel.Models.HamSpeakProgress current = GetHamSpeakProgress(operatorProfileId, cleanTerm);
+        HamSpeakProgress current = GetHamSpeakProgress(operatorProfileId, cleanTerm);
         int attempts = current.Attempts + 1;
         int correctCount = current.Correct + (correct ? 1 : 0);
         // A wrong answer resets the streak to zero. A right answer extends the stored streak by

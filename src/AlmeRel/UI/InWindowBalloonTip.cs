@@ -20,7 +20,7 @@ internal sealed class InWindowBalloonTip : Control
         DoubleBuffered = true;
         Visible = false;
         TabStop = false;
-        BackColor = Color.FromArgb(23, 27, 28);
+        BackColor = MeldanixDialogTheme.Panel;
         ForeColor = Color.Gainsboro;
         Font = new Font("Segoe UI", 9);
     }
