@@ -74,7 +74,7 @@ public sealed class MainWindowMenuTests
             .On("New Student", f => { Ui.Find<TextBox>(f).Text = "BOB"; Ui.Click(f, "OK"); })
             .On("New Student", f => { Ui.Find<TextBox>(f).Text = "anna"; Ui.Click(f, "OK"); })
             // The refusal's message box, on top of the settings dialog.
-            .On("", Ui.Close)
+            .On("MELDANIX CW Coach", Ui.Close, whole: true)
             .On("Change Student", f => { Ui.Find<ListBox>(f).SelectedItem = "ANNA"; Ui.Click(f, "USE STUDENT"); })
             .On("Windows Audio", f => Ui.Click(f, "CLOSE"));
         window.ClickZone(SettingsArea);

@@ -29,10 +29,10 @@ internal sealed class Dialogs : IDisposable
 
     internal bool Done => _steps.Count == 0;
 
-    /// <summary>When a form whose title contains titlePart is on top, records the title and acts.</summary>
-    internal Dialogs On(string titlePart, Action<Form> act)
+    /// <summary>When a form whose title contains titlePart, or with whole is titlePart, is on top, records the title and acts.</summary>
+    internal Dialogs On(string titlePart, Action<Form> act, bool whole = false)
     {
-        _steps.Enqueue((f => f.Text.Contains(titlePart), f => { Seen.Add(f.Text); act(f); }));
+        _steps.Enqueue((f => whole ? f.Text == titlePart : f.Text.Contains(titlePart), f => { Seen.Add(f.Text); act(f); }));
         return this;
     }
 
